@@ -230,7 +230,7 @@ internal static class CrouchSlide
 		if (previous == Stance.Standing && mode == Stance.Crouched && !p.IsGrounded && p.PlayerInfo.HeadBone)
 		{
 			var upright = Height(p);
-			var shift = CrouchGeometry.FootShift(upright, CrouchGeometry.LowHeight(upright));
+			var shift = CrouchGeometry.FootShift(upright, CrouchGeometry.LowHeight(upright), false);
 			airHeadHeight = p.PlayerInfo.HeadBone.position.y - p.transform.position.y - shift;
 		}
 		// Only a switch between standing and not standing; a crouch-to-slide change keeps the feet
@@ -244,7 +244,7 @@ internal static class CrouchSlide
 				// Crouching raises the rigidbody and standing lowers it by the FootShift between
 				// the two heights; the shift is added to airFootOffset so the clearance probe can
 				// undo it.
-				var shift = mode == Stance.Standing ? CrouchGeometry.FootShift(low, upright) : CrouchGeometry.FootShift(upright, low);
+				var shift = mode == Stance.Standing ? CrouchGeometry.FootShift(low, upright, false) : CrouchGeometry.FootShift(upright, low, false);
 				var rb = p.PlayerInfo.Rigidbody;
 				rb.position += Vector3.up * shift;
 				p.transform.position = rb.position;
@@ -330,7 +330,7 @@ internal static class CrouchSlide
 	/// </summary>
 	internal static void Launched(PlayerMovement p)
 	{
-		if (CanTrack(p)) Landing.Airborne(Time.fixedTimeAsDouble, released: true);
+		if (CanTrack(p)) Landing.Airborne(Time.fixedTimeAsDouble, launch: true);
 	}
 
 	[HarmonyPostfix, HarmonyPatch(typeof(PlayerMovement), nameof(PlayerMovement.Teleport))]
@@ -362,7 +362,7 @@ internal static class CrouchSlide
 			airFootOffset = 0f;
 			return;
 		}
-		Landing.Airborne(now, released: false);
+		Landing.Airborne(now, launch: false);
 		if (!probeClearance || !Landing.NeedsClearance)
 			return;
 		// With an offset of 0.4 the range is 0.5 and the ray starts 0.1 above the body and ends

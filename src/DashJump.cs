@@ -411,7 +411,7 @@ internal static class DashJump {
         if (!player) return true;
         bool exit = CanRequestDiveExit(player, context.time);
         if (!exit && !CanDoubleJump(player)) return true;
-        if (exit && !CrouchSlide.FitsUpright(player)) return false;
+        if (exit && !CrouchSlide.FitsUpright(player, false)) return false;
         bool pad = MovementPatch.IsPadFlight(player);
         PlayerInfo info = player.PlayerInfo;
         Vector3 velocity = info.Rigidbody.linearVelocity;
@@ -467,7 +467,7 @@ internal static class DashJump {
             ? JumpType.Flip : JumpType.Spin);
         if (!exit) {
             TravelAnimation.RequestFlip(player);
-            StanceNetwork.SendEffect(player, MovementEffect.Spring, default);
+            StanceNetwork.SendEffect(player, MovementEffect.DoubleJumpFlip, default);
         }
         info.PlayerAudio.PlayJumpForAllClients(info.IsInJumboBurgerGiantForm);
         return false;

@@ -1,6 +1,6 @@
 /*
- * Defines byte-sized stance and effect codes, and the Mirror message that carries a player's
- * stance, a snapshot flag and a rotation.
+ * Defines byte-sized stance and effect codes, the Mirror message that carries a player's stance,
+ * a snapshot flag and a rotation, and the one that carries a numbered effect and its origin.
  */
 using Mirror;
 using UnityEngine;
@@ -22,6 +22,17 @@ namespace SourceGolf {
         internal Stance Mode;
         internal bool Snapshot;
         internal Quaternion Rotation;
+    }
+
+    /// <summary>
+    /// A movement effect to play on the other clients; Sequence rises with each effect a player
+    /// sends, so the relay can drop repeats.
+    /// </summary>
+    internal struct MovementEffectMessage : NetworkMessage {
+        internal uint Player;
+        internal uint Sequence;
+        internal MovementEffect Effect;
+        internal Vector3 Origin;
     }
 
 }

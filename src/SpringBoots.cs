@@ -175,7 +175,7 @@ namespace SourceGolf
                 info.IsInJumboBurgerGiantForm || !info.AsGolfer.CanInterruptSwing() ||
                 RadialMenu.IsVisible || !player.IsVisible || player.IsRespawningOrDrowning ||
                 info.ActiveGolfCartSeat.IsValid() || info.AsHittable.FrozenState == FrozenState.Enabled ||
-                !SingletonBehaviour<DrivingRangeManager>.HasInstance && CourseManager.MatchState <= CourseManager.MatchStateType.PreMatchCountdowns) return false;
+                !SingletonBehaviour<DrivingRangeManager>.HasInstance && CourseManager.MatchState <= MatchState.PreMatchCountdowns) return false;
             var knockedDown = player.IsKnockedOutOrRecovering;
             // Only regular dives may be interrupted by a launch.
             var diving = RegularDive(player);

@@ -157,11 +157,11 @@ namespace SourceGolf
             if (mobilePose != null && mode != Stance.Sliding) mobilePose.SlidingWithItem = false;
             // A controller is only created once the player leaves standing or a flip is requested;
             // after that it keeps being updated while standing, so it can wind down.
-            if (mode != Stance.Stand || mobilePose?.LowPose != null || (mobilePose?.FlipRequested ?? false))
+            if (mode != Stance.Standing || mobilePose?.LowPose != null || (mobilePose?.FlipRequested ?? false))
             {
                 if (mobilePose == null) mobilePose = Poses.GetValue(__instance, static value => new Pose(value));
                 mobilePose.LowPose ??= new StancePose();
-                if (mode != Stance.Stand || mobilePose.FlipRequested) Controllers.Add(mobilePose.LowPose);
+                if (mode != Stance.Standing || mobilePose.FlipRequested) Controllers.Add(mobilePose.LowPose);
                 // The airborne-pose flag needs the player to be in the air and free of diving,
                 // knockout, respawn, cart, freeze, hidden and mobile item gestures.
                 if (Plugin.MovementEnabled)
@@ -442,7 +442,7 @@ namespace SourceGolf
                 Vector3.ProjectOnPlane(player.transform.forward, Vector3.up), pose.Heading, Vector3.up);
             pose.SetRotation(0, Quaternion.AngleAxis(yaw, Vector3.up) * root.rotation);
             // Crouch, slide and mobile item gestures get the facing but no sprint lean.
-            if (mode != Stance.Stand || MobileItemGesture(info.Inventory)) { pose.Sprint = 0f; return; }
+            if (mode != Stance.Standing || MobileItemGesture(info.Inventory)) { pose.Sprint = 0f; return; }
             // The weight moves at 8 per second toward 1 above SprintSpeed, reaching full in 0.125
             // s; in the air it drops straight to 0.
             pose.Sprint = player.IsGrounded ? Mathf.MoveTowards(pose.Sprint, speed > SprintSpeed ? 1f : 0f, 8f * Time.deltaTime) : 0f;
