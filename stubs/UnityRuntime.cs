@@ -190,6 +190,7 @@ namespace UnityEngine
         public static void SetString(string key, string v) => values[key] = v;
         public static bool HasKey(string key) => values.ContainsKey(key);
         public static void DeleteKey(string key) => values.Remove(key);
+        public static void DeleteAll() => values.Clear();
         public static void Save() { }
     }
 }

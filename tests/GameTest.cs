@@ -1,0 +1,59 @@
+// Shared set-up: every test builds its own stand-in scene and loads the plug-in the way BepInEx does.
+// Harmony patches and the plug-in's statics are process-wide, so all tests run one at a time.
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx.Bootstrap;
+using SourceGolf;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SourceGolf.Tests
+{
+    public abstract class GameTest : IDisposable
+    {
+        protected readonly string Folder = Path.Combine(Path.GetTempPath(), "sourcegolf-tests", Guid.NewGuid().ToString("N"));
+        protected Plugin Plugin;
+
+        protected GameTest()
+        {
+            GameScene.Reset();
+            BepInEx.Logging.Logger.Clear();
+            BepInEx.Logging.Logger.WriteToConsole = false;
+            PlayerPrefs.DeleteAll();
+            Directory.CreateDirectory(Folder);
+            Application.persistentDataPath = Folder;
+        }
+
+        protected string ConfigPath => Path.Combine(Folder, "config", Plugin.Id + ".cfg");
+
+        /// <summary>Loads the plug-in (Plugin.Awake) as the chainloader does.</summary>
+        protected Plugin Load()
+        {
+            Plugin = Chainloader.Load<Plugin>(new GameObject("BepInEx Manager"), Path.Combine(Folder, "config"));
+            return Plugin;
+        }
+
+        /// <summary>The driving range with the local player, then the plug-in, then the first frame.</summary>
+        protected PlayerInfo Range(Vector3 spawn = default)
+        {
+            var player = GameScene.CreateDrivingRange(spawn);
+            Load();
+            GameScene.Frame();
+            return player;
+        }
+
+        protected static string[] Log => BepInEx.Logging.Logger.Lines();
+
+        protected static void Frames(int count) { for (int i = 0; i < count; i++) GameScene.Frame(); }
+
+        public virtual void Dispose()
+        {
+            if (Plugin) Chainloader.Unload(Plugin);
+            GameScene.Reset();
+            try { Directory.Delete(Folder, true); } catch (IOException) { }
+        }
+    }
+}
