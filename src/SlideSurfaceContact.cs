@@ -45,6 +45,7 @@ internal static class SlideSurfaceContact {
 
     internal static void Begin(PlayerMovement p, BodyCapsule capsule,
             Vector3 travel, bool continuing) {
+        SlideGrassContact.Begin(p);
         // The box covers both capsule end points before and after the travel.
         var bounds = new Bounds(capsule.A, Vector3.zero);
         bounds.Encapsulate(capsule.B); bounds.Encapsulate(capsule.A + travel);
@@ -85,9 +86,9 @@ internal static class SlideSurfaceContact {
         active = next;
     }
     /// <summary>
-    /// With null published, Apply leaves every contact untouched.
+    /// With null published, Apply leaves every contact untouched; the grass contacts end too.
     /// </summary>
-    internal static void Clear() => active = null;
+    internal static void Clear() { active = null; SlideGrassContact.Clear(); }
 
     [HarmonyPostfix, HarmonyPatch(typeof(PhysicsManager), "ModifyRegularContacts")]
     private static void Regular(NativeArray<ModifiableContactPair> contactPairs) =>
