@@ -29,6 +29,8 @@ public static class GameScene
         TerrainManager.Settings = new TerrainSettings();
         PhysicsManager.TerrainAdditionPerColliderId.Clear();
         MatchSetupRules.Reset();
+        BEosLobbyManager.Reset();
+        FMODUnity.RuntimeManager.Played.Clear();
         VfxPersistentData.Clear();
         TextChatManager.SentMessages.Clear();
         CourseManager.MatchState = MatchState.None;
@@ -165,9 +167,11 @@ public static class GameScene
         return info;
     }
 
-    // Starts the offline host if needed, spawns the network managers and makes the player the host's local player.
+    // Starts the offline host if needed, spawns the network managers and makes the player the host's local player
+    // (and its user the lobby service's local user).
     public static void StartHost(PlayerInfo local)
     {
+        BEosLobbyManager.LocalUserId = local.PlayerId.EosProductUserId;
         BNetworkManager.CurrentlyPlayingOffline = true;
         if (!NetworkServer.active) NetworkServer.Listen();
         if (!NetworkClient.active) NetworkClient.ConnectHost();
