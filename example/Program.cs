@@ -2,6 +2,8 @@
 // stand-in game (a flat hilltop that falls away on every side, the local player, the camera), lets the
 // stand-in BepInEx loader create the plug-in, then runs frames while holding a short script of inputs,
 // and prints what the plug-in logs and, every half second, the player's state and the speedometer.
+// With "lobby" it hosts a public lobby instead, with a member that runs the plug-in and one that does
+// not, and prints the lobby chat and who stays connected.
 using System;
 using System.IO;
 using System.Linq;
@@ -10,17 +12,20 @@ using SourceGolf;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using Epic.OnlineServices.Lobby;
 
 static class Program
 {
     static void Main(string[] args)
     {
-        string folder = Path.GetFullPath(args.Length > 0 ? args[0]
-            : Path.Combine(AppContext.BaseDirectory, "run", DateTime.Now.ToString("yyyyMMdd-HHmmss")));
+        bool lobby = args.Contains("lobby");
+        string folder = Path.GetFullPath(args.FirstOrDefault(a => a != "lobby")
+            ?? Path.Combine(AppContext.BaseDirectory, "run", DateTime.Now.ToString("yyyyMMdd-HHmmss")));
         Application.persistentDataPath = folder;
         BepInEx.Logging.Logger.WriteToConsole = false;
         BepInEx.Logging.Logger.Logged += entry => Console.WriteLine($"[{entry.Level}] {entry.Message}");
 
+        if (lobby) { Lobby(folder); return; }
         GameScene.CreateDrivingRange(new Vector3(0f, 6f, 0f));
         GameScene.AddTerrain(new Vector3(-60f, 0f, -60f), Hill(), TerrainLayer.Grass);
         Chainloader.Load<Plugin>(new GameObject("BepInEx Manager"), Path.Combine(folder, "config"));
@@ -82,6 +87,32 @@ static class Program
         }
         Chainloader.Unload(Chainloader.PluginInfos.Values.First().Instance);
         Console.WriteLine("Unloaded.");
+    }
+
+    static void Lobby(string folder)
+    {
+        // Settings made for the run: warnings on and a short grace time.
+        Directory.CreateDirectory(Path.Combine(folder, "config"));
+        File.WriteAllText(Path.Combine(folder, "config", Plugin.Id + ".cfg"),
+            "[Profile]\nInitializedVersion = 1.3.2\n[PublicLobby]\nSendMismatchWarning = true\nDisconnectSeconds = 8\n");
+        GameScene.CreateDrivingRange();
+        Chainloader.Load<Plugin>(new GameObject("BepInEx Manager"), Path.Combine(folder, "config"));
+        GameScene.Frame();
+        BEosLobby lobby = BEosLobbyManager.CreateLobby(BEosLobbyManager.LocalUserId, 0);
+        PlayerInfo friend = GameScene.AddRemotePlayer(new Vector3(2f, 0f, 0f), "Friend", out var friendPeer);
+        lobby.AddMember(friend.PlayerId.EosProductUserId,
+            new BEosAttribute(SessionRules.MemberKey, SessionRules.MemberVersion, LobbyAttributeVisibility.Public));
+        PlayerInfo visitor = GameScene.AddRemotePlayer(new Vector3(-2f, 0f, 0f), "Visitor", out var visitorPeer);
+        lobby.AddMember(visitor.PlayerId.EosProductUserId);
+        int said = 0;
+        for (int second = 0; second <= 10; second++)
+        {
+            if (second == 2) friendPeer.Send(new GolferStanceMessage { Player = friend.netId, Mode = Stance.Crouched });
+            for (int i = 0; i < 60; i++) GameScene.Frame(1f / 60f);
+            for (; said < TextChatManager.SentMessages.Count; said++) Console.WriteLine("   chat: " + TextChatManager.SentMessages[said]);
+            Console.WriteLine($"{second + 1,2}s  movement {(Plugin.MovementEnabled ? "on" : "off")}  friend {(friendPeer.IsConnected ? "connected" : "gone")} {CrouchSlide.Mode(friend.Movement)}  visitor {(visitorPeer.IsConnected ? "connected" : "disconnected")}");
+        }
+        Chainloader.Unload(Chainloader.PluginInfos.Values.First().Instance);
     }
 
     static void Print(float time, PlayerInfo player)
