@@ -16,6 +16,9 @@ namespace SourceGolf.Tests
     {
         protected readonly string Folder = Path.Combine(Path.GetTempPath(), "sourcegolf-tests", Guid.NewGuid().ToString("N"));
         protected Plugin Plugin;
+        /// <summary>Exceptions that reached the player loop (Unity logs and swallows them).</summary>
+        readonly System.Collections.Generic.List<string> exceptions = new System.Collections.Generic.List<string>();
+        void OnLogged(string message, LogType type) { if (type == LogType.Exception) exceptions.Add(message); }
 
         protected GameTest()
         {
@@ -25,6 +28,7 @@ namespace SourceGolf.Tests
             PlayerPrefs.DeleteAll();
             Directory.CreateDirectory(Folder);
             Application.persistentDataPath = Folder;
+            Debug.logged += OnLogged;
         }
 
         protected string ConfigPath => Path.Combine(Folder, "config", Plugin.Id + ".cfg");
@@ -54,6 +58,8 @@ namespace SourceGolf.Tests
             if (Plugin) Chainloader.Unload(Plugin);
             GameScene.Reset();
             try { Directory.Delete(Folder, true); } catch (IOException) { }
+            Debug.logged -= OnLogged;
+            Assert.Empty(exceptions);
         }
     }
 }
