@@ -1,0 +1,144 @@
+using Epic.OnlineServices.Lobby;
+using Mirror;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+namespace SourceGolf.Tests
+{
+    public class SpringBootsTests : GameTest
+    {
+        static GameControls.GameplayActions Pad => PlayerInput.Controls.Gameplay;
+        static InputAction BootsKey => PlayerInput.Controls.asset.FindAction("Gameplay/" + SpringBoots.Name);
+        static InputAction Crouch => PlayerInput.Controls.asset.FindAction("Gameplay/CrouchSlide");
+        static void Tap(InputAction action) { action.Press(); action.Release(); }
+
+        PlayerInfo Standing()
+        {
+            var player = Range();
+            GameScene.Steps(3);
+            return player;
+        }
+
+        static void AssertFired(PlayerInfo player, int slot, int usesLeft)
+        {
+            Assert.True(player.Movement.IsInSpringBootsJump);
+            Assert.Equal(GameManager.ItemSettings.SpringBootsJumpUpwardsSpeed, player.Rigidbody.linearVelocity.y);
+            Assert.Equal(usesLeft, player.Inventory.slots[slot].remainingUses);
+        }
+
+        static void Land(PlayerInfo player)
+        {
+            var movement = player.Movement;
+            for (int i = 0; i < 600 && (!movement.IsGrounded || movement.DivingState != DivingState.NotActive
+                || movement.IsKnockedOutOrRecovering || player.Inventory.IsUsingSpringBoots); i++) GameScene.Frame();
+        }
+
+        [Fact]
+        public void KeyFiresBootsThatAreNotEquipped()
+        {
+            var player = Standing();
+            player.Inventory.AddItem(ItemType.Shillelagh);
+            player.Inventory.AddItem(ItemType.SpringBoots, 0);
+            int boots = player.Inventory.AddItem(ItemType.SpringBoots, 2);
+            Tap(BootsKey);
+            AssertFired(player, boots, 1);
+            Assert.Equal(0, player.Inventory.EquippedItemIndex);
+            Assert.Equal(1, player.Inventory.slots[0].remainingUses);
+        }
+
+        [Fact]
+        public void JumpFiresEquippedBootsWhileKnockedDownSlidingOrDiving()
+        {
+            var player = Range(new Vector3(0f, 3f, 0f));
+            var movement = player.Movement;
+            int boots = player.Inventory.AddItem(ItemType.SpringBoots, 3);
+            Land(player);
+
+            movement.KnockOut();
+            Tap(Pad.Jump);
+            AssertFired(player, boots, 2);
+            Assert.False(movement.IsKnockedOutOrRecovering);
+            Assert.False(movement.KnockoutImmunityStatus.hasImmunity);
+            Land(player);
+
+            Tap(Pad.Dive);
+            GameScene.Steps(2);
+            Tap(Pad.Jump);
+            AssertFired(player, boots, 1);
+            Assert.Equal(DivingState.NotActive, movement.DivingState);
+            Land(player);
+
+            player.Rigidbody.linearVelocity = new Vector3(0f, 0f, 10f);
+            Crouch.Press();
+            GameScene.Step();
+            Assert.Equal(Stance.Sliding, CrouchSlide.Mode(movement));
+            Tap(Pad.Jump);
+            AssertFired(player, boots, 0);
+        }
+
+        [Fact]
+        public void UseFiresEquippedBootsWhileKnockedDownOrDiving()
+        {
+            var player = Standing();
+            var movement = player.Movement;
+            int boots = player.Inventory.AddItem(ItemType.SpringBoots, 2);
+            movement.KnockOut();
+            Tap(Pad.UseItem);
+            AssertFired(player, boots, 1);
+            Assert.False(movement.IsKnockedOutOrRecovering);
+            Land(player);
+
+            Tap(Pad.Dive);
+            GameScene.Steps(2);
+            Tap(Pad.UseItem);
+            AssertFired(player, boots, 0);
+            Assert.Equal(DivingState.NotActive, movement.DivingState);
+        }
+
+        [Fact]
+        public void NothingFiresWithoutBoots()
+        {
+            var player = Standing();
+            var movement = player.Movement;
+            player.Inventory.AddItem(ItemType.SpringBoots, 0);
+            player.Inventory.AddItem(ItemType.Shillelagh);
+            Tap(BootsKey);
+            Assert.False(movement.IsInSpringBootsJump);
+            Assert.True(movement.IsGrounded);
+            movement.KnockOut();
+            Tap(Pad.Jump);
+            Assert.True(movement.IsKnockedOutOrRecovering);
+        }
+
+        [Fact]
+        public void KeyIsRefusedUntilThePreMatchCountdownsEnd()
+        {
+            GameScene.AddManagers(drivingRange: false);
+            GameScene.AddFloor();
+            var me = GameScene.CreatePlayer(Vector3.zero, "Me");
+            var owner = GameScene.CreatePlayer(new Vector3(3f, 0f, 0f), "Owner");
+            Load();
+            NetworkClient.Connect(new RemoteServer());
+            NetworkClient.Ready();
+            NetworkClient.Spawn(owner.gameObject);
+            NetworkClient.Spawn(me.gameObject, isLocalPlayer: true);
+            BEosLobbyManager.LocalUserId = me.PlayerId.EosProductUserId;
+            var lobby = BEosLobbyManager.CreateLobby(owner.PlayerId.EosProductUserId, 0);
+            lobby.AddMember(owner.PlayerId.EosProductUserId,
+                new BEosAttribute(SessionRules.MemberKey, SessionRules.MemberVersion, LobbyAttributeVisibility.Public),
+                new BEosAttribute("SOURCE_GOLF_RULES", new MovementTuning().Encode(), LobbyAttributeVisibility.Public));
+            BEosLobbyManager.JoinLobby(lobby, me.PlayerId.EosProductUserId);
+            Frames(3);
+            Assert.True(Plugin.MovementEnabled);
+            int boots = me.Inventory.AddItem(ItemType.SpringBoots, 1);
+
+            CourseManager.MatchState = MatchState.PreMatchCountdowns;
+            Tap(BootsKey);
+            Assert.False(me.Movement.IsInSpringBootsJump);
+            CourseManager.MatchState = MatchState.Playing;
+            Tap(BootsKey);
+            AssertFired(me, boots, 0);
+        }
+    }
+}
