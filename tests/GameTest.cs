@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using System.Linq;
 using BepInEx.Bootstrap;
+using Mirror;
 using SourceGolf;
 using UnityEngine;
 using Xunit;
@@ -47,6 +48,25 @@ namespace SourceGolf.Tests
             Load();
             GameScene.Frame();
             return player;
+        }
+
+        /// <summary>The local player joins another player's server as a client; that player owns an open lobby.</summary>
+        protected BEosLobby JoinOwnersLobby(params BEosAttribute[] ownerAttributes)
+        {
+            GameScene.AddManagers(drivingRange: false);
+            GameScene.AddFloor();
+            var me = GameScene.CreatePlayer(Vector3.zero, "Me");
+            var owner = GameScene.CreatePlayer(new Vector3(3f, 0f, 0f), "Owner");
+            Load();
+            NetworkClient.Connect(new RemoteServer());
+            NetworkClient.Ready();
+            NetworkClient.Spawn(owner.gameObject);
+            NetworkClient.Spawn(me.gameObject, isLocalPlayer: true);
+            BEosLobbyManager.LocalUserId = me.PlayerId.EosProductUserId;
+            var lobby = BEosLobbyManager.CreateLobby(owner.PlayerId.EosProductUserId, 0);
+            lobby.AddMember(owner.PlayerId.EosProductUserId, ownerAttributes);
+            BEosLobbyManager.JoinLobby(lobby, me.PlayerId.EosProductUserId);
+            return lobby;
         }
 
         protected static string[] Log => BepInEx.Logging.Logger.Lines();

@@ -14,25 +14,6 @@ namespace SourceGolf.Tests
         static BEosAttribute Rules(string value) => new BEosAttribute(RulesKey, value, LobbyAttributeVisibility.Public);
         static string Encoded(float rechargeSeconds) => new MovementTuning { RechargeSeconds = rechargeSeconds }.Encode();
 
-        /// <summary>The local player joins another player's server as a client; that player owns an open lobby.</summary>
-        BEosLobby JoinOwnersLobby(params BEosAttribute[] ownerAttributes)
-        {
-            GameScene.AddManagers(drivingRange: false);
-            GameScene.AddFloor();
-            var me = GameScene.CreatePlayer(Vector3.zero, "Me");
-            var owner = GameScene.CreatePlayer(new Vector3(3f, 0f, 0f), "Owner");
-            Load();
-            NetworkClient.Connect(new RemoteServer());
-            NetworkClient.Ready();
-            NetworkClient.Spawn(owner.gameObject);
-            NetworkClient.Spawn(me.gameObject, isLocalPlayer: true);
-            BEosLobbyManager.LocalUserId = me.PlayerId.EosProductUserId;
-            var lobby = BEosLobbyManager.CreateLobby(owner.PlayerId.EosProductUserId, 0);
-            lobby.AddMember(owner.PlayerId.EosProductUserId, ownerAttributes);
-            BEosLobbyManager.JoinLobby(lobby, me.PlayerId.EosProductUserId);
-            return lobby;
-        }
-
         [Fact]
         public void ClientRunsWithTheMatchingOwnersTuning()
         {

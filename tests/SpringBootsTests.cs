@@ -114,21 +114,10 @@ namespace SourceGolf.Tests
         [Fact]
         public void KeyIsRefusedUntilThePreMatchCountdownsEnd()
         {
-            GameScene.AddManagers(drivingRange: false);
-            GameScene.AddFloor();
-            var me = GameScene.CreatePlayer(Vector3.zero, "Me");
-            var owner = GameScene.CreatePlayer(new Vector3(3f, 0f, 0f), "Owner");
-            Load();
-            NetworkClient.Connect(new RemoteServer());
-            NetworkClient.Ready();
-            NetworkClient.Spawn(owner.gameObject);
-            NetworkClient.Spawn(me.gameObject, isLocalPlayer: true);
-            BEosLobbyManager.LocalUserId = me.PlayerId.EosProductUserId;
-            var lobby = BEosLobbyManager.CreateLobby(owner.PlayerId.EosProductUserId, 0);
-            lobby.AddMember(owner.PlayerId.EosProductUserId,
+            JoinOwnersLobby(
                 new BEosAttribute(SessionRules.MemberKey, SessionRules.MemberVersion, LobbyAttributeVisibility.Public),
                 new BEosAttribute("SOURCE_GOLF_RULES", new MovementTuning().Encode(), LobbyAttributeVisibility.Public));
-            BEosLobbyManager.JoinLobby(lobby, me.PlayerId.EosProductUserId);
+            var me = GameManager.LocalPlayerInfo;
             Frames(3);
             Assert.True(Plugin.MovementEnabled);
             int boots = me.Inventory.AddItem(ItemType.SpringBoots, 1);
