@@ -37,6 +37,9 @@ static class Program
         InputAction move = controls.Gameplay.Move, jump = controls.Gameplay.Jump, dive = controls.Gameplay.Dive;
         InputAction crouch = controls.asset.FindAction("Gameplay/CrouchSlide");
         InputAction boots = controls.asset.FindAction("Gameplay/Use Spring Boots");
+        InputAction freeLook = controls.asset.FindAction("Gameplay/Free Look (Hold)");
+        // A low box beside the hill: 1.4 m of room under it, enough for a crouch and not for standing.
+        GameScene.AddBox(new Vector3(40f, 1.6f, 6f), new Vector3(4f, 0.4f, 4f), name: "Low Box");
         void Tap(InputAction action) { action.Press(); action.Release(); }
         bool turning = false;
         bool Grounded() => movement.IsGrounded;
@@ -62,7 +65,21 @@ static class Program
                 player.Inventory.AddItem(ItemType.SpringBoots);
                 Tap(boots);
             }),
-            (1.5f, Grounded, "let go", () => move.SetValue(Vector2.zero)),
+            (0.5f, Grounded, "hold free look while the view turns right", () => { freeLook.Press(); turning = true; }),
+            (1f, null, "let go of free look", () => { freeLook.Release(); turning = false; }),
+            (0.5f, Grounded, "crouch-walk under a low box", () =>
+            {
+                movement.Teleport(new Vector3(40f, 0f, 0f), Quaternion.identity);
+                GameScene.Orbit.SetYaw(0f);
+                crouch.Press();
+            }),
+            (1.6f, null, "let go of crouch under the box", () => crouch.Release()),
+            (2f, null, "place a golf cart on the move", () =>
+            {
+                player.Inventory.Equip(player.Inventory.AddItem(ItemType.GolfCart));
+                Tap(controls.Gameplay.UseItem);
+            }),
+            (1f, null, "let go", () => move.SetValue(Vector2.zero)),
         };
         const float frame = 1f / 60f;
         float now = 0f, last = 0f;
@@ -75,7 +92,7 @@ static class Program
                 last = now;
                 Print(now, player);
             }
-            if (turning && !movement.IsGrounded)
+            if (turning && (!movement.IsGrounded || freeLook.IsPressed()))
             {
                 // The view turns 90 degrees a second, as a mouse would, through the camera module's Rotate.
                 float degrees = 90f * frame * (movement.DivingState == DivingState.NotDiving ? 1f : -1f);
@@ -117,10 +134,11 @@ static class Program
 
     static void Print(float time, PlayerInfo player)
     {
-        Vector3 v = player.Rigidbody.linearVelocity;
+        // In a cart, the cart's motion.
+        Vector3 v = player.ActiveGolfCartSeat.IsValid() ? player.ActiveGolfCartSeat.cart.Velocity : player.Rigidbody.linearVelocity;
         var text = UnityEngine.Object.FindObjectsOfType<TextMeshProUGUI>().FirstOrDefault()?.text ?? "";
         Console.WriteLine(FormattableString.Invariant(
-            $"{time,5:0.00}s  speed {new Vector2(v.x, v.z).magnitude,5:0.00}  heading {Mathf.Atan2(v.x, v.z) * Mathf.Rad2Deg,4:0}  vy {v.y,6:0.00}  y {player.transform.position.y,5:0.00}  {(player.Movement.IsGrounded ? "grounded" : "airborne")}  {CrouchSlide.Mode(player.Movement),-8}  {player.Movement.DivingState,-8}  speedometer \"{text.Replace("\n", " | ")}\""));
+            $"{time,5:0.00}s  speed {new Vector2(v.x, v.z).magnitude,5:0.00}  heading {Mathf.Atan2(v.x, v.z) * Mathf.Rad2Deg,4:0}  view {GameScene.Orbit.Yaw,3:0}  vy {v.y,6:0.00}  y {player.transform.position.y,5:0.00}  {(player.Movement.IsGrounded ? "grounded" : "airborne")}  {CrouchSlide.Mode(player.Movement),-8}  {(player.ActiveGolfCartSeat.IsValid() ? "in cart" : player.Movement.DivingState.ToString()),-8}  speedometer \"{text.Replace("\n", " | ")}\""));
     }
 
     // A hilltop 6 m high and 24 m across, falling to the range floor over 20 m on every side.
