@@ -8,8 +8,6 @@ namespace SourceGolf.Tests
     public class AirMoveTests : GameTest
     {
         static GameControls.GameplayActions Pad => PlayerInput.Controls.Gameplay;
-        static InputAction Crouch => PlayerInput.Controls.asset.FindAction("Gameplay/CrouchSlide");
-        static void Tap(InputAction action, double? time = null) { action.Press(time); action.Release(time); }
         static float Flat(Vector3 v) => new Vector2(v.x, v.z).magnitude;
         static float Heading(Vector3 v) => Mathf.Atan2(v.x, v.z) * Mathf.Rad2Deg;
 

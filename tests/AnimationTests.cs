@@ -7,8 +7,6 @@ namespace SourceGolf.Tests
 {
     public class AnimationTests : GameTest
     {
-        static GameControls.GameplayActions Gameplay => PlayerInput.Controls.Gameplay;
-        static void Run(int frames) { for (int i = 0; i < frames; i++) GameScene.Frame(0.02f); }
 
         static readonly string[] Locomotion = { "Input magnitude", "Smooth input right", "Smooth input forward",
             "Smoothed horizontal speed", "Movement local yaw", "Strafe strength" };
@@ -73,7 +71,7 @@ namespace SourceGolf.Tests
         {
             var player = Range();
             var root = player.BonesParent;
-            var crouch = PlayerInput.Controls.asset.FindAction("Gameplay/CrouchSlide");
+            var crouch = Crouch;
             Run(1);
             if (pose == Pose.Slide)
             {

@@ -44,7 +44,7 @@ namespace SourceGolf.Tests
                 Assert.Equal("<Keyboard>/c", KeyOf(asset.FindAction("Gameplay/Use Spring Boots"), "Keyboard Mouse"));
                 Assert.Equal("<Keyboard>/x", KeyOf(asset.FindAction("Gameplay/Free Look (Hold)"), "Keyboard Mouse"));
             }
-            PlayerInput.Controls.asset.FindAction("Gameplay/CrouchSlide").Press();
+            Crouch.Press();
             Assert.True(GameplayBindings.CrouchHeld);
         }
 

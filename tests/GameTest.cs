@@ -71,6 +71,12 @@ namespace SourceGolf.Tests
 
         protected static string[] Log => BepInEx.Logging.Logger.Lines();
 
+        protected static GameControls.GameplayActions Gameplay => PlayerInput.Controls.Gameplay;
+        protected static UnityEngine.InputSystem.InputAction Crouch => PlayerInput.Controls.asset.FindAction("Gameplay/CrouchSlide");
+        protected static void Tap(UnityEngine.InputSystem.InputAction action, double? time = null) { action.Press(time); action.Release(time); }
+        /// <summary>Frames of one physics step each.</summary>
+        protected static void Run(int frames) { for (int i = 0; i < frames; i++) GameScene.Frame(0.02f); }
+
         protected static void Frames(int count) { for (int i = 0; i < count; i++) GameScene.Frame(); }
 
         public virtual void Dispose()

@@ -5,8 +5,6 @@ namespace SourceGolf.Tests
 {
     public class ItemTests : GameTest
     {
-        static GameControls.GameplayActions Gameplay => PlayerInput.Controls.Gameplay;
-        static void Run(int frames) { for (int i = 0; i < frames; i++) GameScene.Frame(0.02f); }
 
         [Theory]
         [InlineData(ItemType.SnowShovel, 5.04f)]
@@ -56,7 +54,7 @@ namespace SourceGolf.Tests
             // Grounded, facing +z and travelling +x.
             GameScene.Step();
             player.Rigidbody.linearVelocity = new Vector3(10f, 0f, 0f);
-            if (sliding) PlayerInput.Controls.asset.FindAction("Gameplay/CrouchSlide").Press();
+            if (sliding) Crouch.Press();
             GameScene.Steps(3);
             Assert.Equal(sliding, CrouchSlide.Mode(player.Movement) == Stance.Sliding);
             Vector3 position = player.transform.position, velocity = player.Movement.Velocity;

@@ -5,11 +5,8 @@ namespace SourceGolf.Tests
 {
     public class MovementTests : GameTest
     {
-        const float Dt = 0.02f;
-        static GameControls.GameplayActions Gameplay => PlayerInput.Controls.Gameplay;
         static float Flat(Vector3 v) => new Vector2(v.x, v.z).magnitude;
 
-        static void Run(int frames) { for (int i = 0; i < frames; i++) GameScene.Frame(Dt); }
         static void Near(Vector3 expected, Vector3 actual) => Assert.True((actual - expected).magnitude < 0.01f, $"{actual}, expected {expected}");
 
         [Fact]

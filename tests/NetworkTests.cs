@@ -30,7 +30,7 @@ namespace SourceGolf.Tests
             GameScene.Steps(5);
             pad.Jump.Press(); pad.Jump.Release();
             Assert.Contains(peer.ReceivedOf<MovementEffectMessage>(), m => m.Player == me.netId && m.Effect == MovementEffect.DoubleJumpFlip);
-            PlayerInput.Controls.asset.FindAction("Gameplay/CrouchSlide").Press();
+            Crouch.Press();
             GameScene.Frame();
             Assert.Equal(Stance.Crouched, peer.ReceivedOf<GolferStanceMessage>().Last(m => m.Player == me.netId).Mode);
 

@@ -8,7 +8,6 @@ namespace SourceGolf.Tests
 {
     public class SlideTests : GameTest
     {
-        static InputAction Crouch => PlayerInput.Controls.asset.FindAction("Gameplay/CrouchSlide");
         static InputAction Move => PlayerInput.Controls.Gameplay.Move;
         static float Flat(Vector3 v) => new Vector2(v.x, v.z).magnitude;
         static float Speed => Flat(GameScene.LocalPlayer.Movement.Velocity);

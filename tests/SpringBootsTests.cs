@@ -8,10 +8,7 @@ namespace SourceGolf.Tests
 {
     public class SpringBootsTests : GameTest
     {
-        static GameControls.GameplayActions Pad => PlayerInput.Controls.Gameplay;
         static InputAction BootsKey => PlayerInput.Controls.asset.FindAction("Gameplay/" + SpringBoots.Name);
-        static InputAction Crouch => PlayerInput.Controls.asset.FindAction("Gameplay/CrouchSlide");
-        static void Tap(InputAction action) { action.Press(); action.Release(); }
 
         PlayerInfo Standing()
         {
@@ -56,15 +53,15 @@ namespace SourceGolf.Tests
             Land(player);
 
             movement.KnockOut();
-            Tap(Pad.Jump);
+            Tap(Gameplay.Jump);
             AssertFired(player, boots, 2);
             Assert.False(movement.IsKnockedOutOrRecovering);
             Assert.False(movement.KnockoutImmunityStatus.hasImmunity);
             Land(player);
 
-            Tap(Pad.Dive);
+            Tap(Gameplay.Dive);
             GameScene.Steps(2);
-            Tap(Pad.Jump);
+            Tap(Gameplay.Jump);
             AssertFired(player, boots, 1);
             Assert.Equal(DivingState.NotActive, movement.DivingState);
             Land(player);
@@ -73,7 +70,7 @@ namespace SourceGolf.Tests
             Crouch.Press();
             GameScene.Step();
             Assert.Equal(Stance.Sliding, CrouchSlide.Mode(movement));
-            Tap(Pad.Jump);
+            Tap(Gameplay.Jump);
             AssertFired(player, boots, 0);
         }
 
@@ -84,14 +81,14 @@ namespace SourceGolf.Tests
             var movement = player.Movement;
             int boots = player.Inventory.AddItem(ItemType.SpringBoots, 2);
             movement.KnockOut();
-            Tap(Pad.UseItem);
+            Tap(Gameplay.UseItem);
             AssertFired(player, boots, 1);
             Assert.False(movement.IsKnockedOutOrRecovering);
             Land(player);
 
-            Tap(Pad.Dive);
+            Tap(Gameplay.Dive);
             GameScene.Steps(2);
-            Tap(Pad.UseItem);
+            Tap(Gameplay.UseItem);
             AssertFired(player, boots, 0);
             Assert.Equal(DivingState.NotActive, movement.DivingState);
         }
@@ -107,7 +104,7 @@ namespace SourceGolf.Tests
             Assert.False(movement.IsInSpringBootsJump);
             Assert.True(movement.IsGrounded);
             movement.KnockOut();
-            Tap(Pad.Jump);
+            Tap(Gameplay.Jump);
             Assert.True(movement.IsKnockedOutOrRecovering);
         }
 
