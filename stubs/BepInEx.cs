@@ -33,13 +33,6 @@ namespace BepInEx
         public BepInIncompatibility(string IncompatibilityGUID) => this.IncompatibilityGUID = IncompatibilityGUID;
     }
 
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class BepInDependency : Attribute
-    {
-        public string DependencyGUID { get; }
-        public BepInDependency(string DependencyGUID) => this.DependencyGUID = DependencyGUID;
-    }
-
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
@@ -179,12 +172,9 @@ namespace BepInEx.Logging
             lock (Entries) Entries.Add(entry);
             Logger.Write(entry);
         }
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }
 
@@ -447,11 +437,6 @@ namespace BepInEx.Configuration
         public ConfigEntryBase this[ConfigDefinition key] => entries[key];
         public ConfigEntryBase this[string section, string key] => entries[new ConfigDefinition(section, key)];
         public bool ContainsKey(ConfigDefinition key) => entries.ContainsKey(key);
-        public bool TryGetEntry<T>(ConfigDefinition key, out ConfigEntry<T> entry)
-        {
-            entry = entries.TryGetValue(key, out var e) ? e as ConfigEntry<T> : null;
-            return entry != null;
-        }
         public bool Remove(ConfigDefinition key) => entries.Remove(key);
         public void Clear() => entries.Clear();
 

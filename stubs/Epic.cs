@@ -18,12 +18,9 @@ namespace Epic.OnlineServices
         public static bool operator ==(ProductUserId a, ProductUserId b) => a is null ? b is null : a.Equals(b);
         public static bool operator !=(ProductUserId a, ProductUserId b) => !(a == b);
     }
-
-    public enum Result { Success = 0, NotFound = 13, InvalidParameters = 2 }
 }
 
 namespace Epic.OnlineServices.Lobby
 {
     public enum LobbyAttributeVisibility { Public = 0, Private = 1 }
-    public enum LobbyPermissionLevel { Publicadvertised = 0, Joinviapresence = 1, Inviteonly = 2 }
 }

@@ -9,7 +9,6 @@ namespace FMODUnity
     {
         public Guid Guid;
         public string Path;
-        public bool IsNull => Guid == Guid.Empty;
 
         /// <summary>An event reference by its path; the same path always gives the same Guid.</summary>
         public static EventReference Find(string path)
@@ -40,7 +39,5 @@ namespace FMODUnity
         public static void PlayOneShot(EventReference eventReference, Vector3 position = default)
             => Played.Add(new PlayedSound(eventReference, position, UnityEngine.Time.timeAsDouble));
         public static void PlayOneShot(string path, Vector3 position = default) => PlayOneShot(EventReference.Find(path), position);
-        public static void PlayOneShotAttached(EventReference eventReference, GameObject gameObject)
-            => PlayOneShot(eventReference, gameObject ? gameObject.transform.position : default);
     }
 }

@@ -26,7 +26,6 @@ namespace UnityEngine.InputSystem
         public bool isComposite;
         public bool isPartOfComposite;
         public string effectivePath => overridePath ?? path;
-        public bool hasOverrides => overridePath != null;
         public override string ToString() => (action ?? "") + ":" + effectivePath;
     }
 
@@ -137,7 +136,7 @@ namespace UnityEngine.InputSystem
         readonly List<InputBinding> ownBindings = new List<InputBinding>();
         object value;
         double startTime;
-        int pressFrame = -1, releaseFrame = -1, performFrame = -1;
+        int performFrame = -1;
 
         public string name { get; }
         public Guid id { get; internal set; } = Guid.NewGuid();
@@ -145,7 +144,6 @@ namespace UnityEngine.InputSystem
         public string expectedControlType { get; }
         public string interactions { get; }
         public string processors { get; }
-        public InputActionMap actionMap => map;
         public bool enabled { get; private set; }
         public InputActionPhase phase { get; private set; } = InputActionPhase.Disabled;
         public bool triggered => enabled && performFrame == Time.frameCount;
@@ -189,12 +187,7 @@ namespace UnityEngine.InputSystem
         }
 
         public TValue ReadValue<TValue>() where TValue : struct => enabled ? Convert<TValue>(value) : default;
-        public object ReadValueAsObject() => enabled ? value : null;
         public bool IsPressed() => enabled && Magnitude(value) >= 0.5f;
-        public bool IsInProgress() => enabled && (phase == InputActionPhase.Started || phase == InputActionPhase.Performed);
-        public bool WasPressedThisFrame() => enabled && pressFrame == Time.frameCount;
-        public bool WasReleasedThisFrame() => enabled && releaseFrame == Time.frameCount;
-        public bool WasPerformedThisFrame() => triggered;
 
         /// <summary>The bound button goes down (value 1).</summary>
         public void Press(double? time = null) => SetValue(1f, time);
@@ -205,11 +198,9 @@ namespace UnityEngine.InputSystem
         public void SetValue<TValue>(TValue newValue, double? time = null)
         {
             double t = time ?? InputState.currentTime;
-            float before = Magnitude(value), after = Magnitude(newValue);
+            float after = Magnitude(newValue);
             bool changed = !Equals(value, newValue);
             value = newValue;
-            if (before < 0.5f && after >= 0.5f) pressFrame = Time.frameCount;
-            if (before >= 0.5f && after < 0.5f) releaseFrame = Time.frameCount;
             if (!enabled || !changed) return;
             if (type == InputActionType.PassThrough) { Raise(performed, InputActionPhase.Performed, t); return; }
             bool wasActive = phase == InputActionPhase.Started || phase == InputActionPhase.Performed;
@@ -273,52 +264,19 @@ namespace UnityEngine.InputSystem
             internal CallbackContext(InputAction action, InputActionPhase phase, double time, double startTime, object value)
             { this.action = action; this.phase = phase; this.time = time; this.startTime = startTime; this.value = value; }
             public TValue ReadValue<TValue>() where TValue : struct => Convert<TValue>(value);
-            public object ReadValueAsObject() => value;
-            public bool ReadValueAsButton() => Magnitude(value) >= 0.5f;
             public override string ToString() => action + " " + phase + " @" + time;
         }
     }
 
-    /// <summary>Binding overrides, and their JSON form {"bindings":[{"action":"Map/Action","id","path","interactions","processors"}]}.</summary>
+    /// <summary>Binding overrides loaded from their JSON form {"bindings":[{"action":"Map/Action","id","path","interactions","processors"}]}.</summary>
     public static class InputActionRebindingExtensions
     {
-        public static void ApplyBindingOverride(this InputAction action, int bindingIndex, string path)
-        {
-            var indices = action.BindingIndices();
-            var store = action.BindingStore;
-            var b = store[indices[bindingIndex]]; b.overridePath = path; store[indices[bindingIndex]] = b;
-        }
-
-        /// <summary>Overrides every binding of the action (in group, if given) whose path matches (if given).</summary>
-        public static void ApplyBindingOverride(this InputAction action, string newPath, string group = null, string path = null)
-        {
-            var store = action.BindingStore;
-            foreach (int i in action.BindingIndices())
-            {
-                var b = store[i];
-                if (group != null && !(b.groups ?? "").Split(';').Contains(group)) continue;
-                if (path != null && b.path != path) continue;
-                b.overridePath = newPath; store[i] = b;
-            }
-        }
-
-        public static void RemoveBindingOverride(this InputAction action, int bindingIndex) => action.ApplyBindingOverride(bindingIndex, (string)null);
         public static void RemoveAllBindingOverrides(this InputAction action)
         {
             var store = action.BindingStore;
             foreach (int i in action.BindingIndices()) { var b = store[i]; b.overridePath = null; store[i] = b; }
         }
         public static void RemoveAllBindingOverrides(this InputActionAsset asset) { foreach (var a in asset) a.RemoveAllBindingOverrides(); }
-
-        public static string SaveBindingOverridesAsJson(this InputActionAsset asset)
-        {
-            var items = new List<string>();
-            foreach (var map in asset.actionMaps)
-                foreach (var b in map.bindingList.Where(b => b.overridePath != null))
-                    items.Add("{\"action\":" + MiniJson.Quote(map.name + "/" + b.action) + ",\"id\":" + MiniJson.Quote(b.id.ToString())
-                        + ",\"path\":" + MiniJson.Quote(b.overridePath) + ",\"interactions\":\"\",\"processors\":\"\"}");
-            return "{\"bindings\":[" + string.Join(",", items) + "]}";
-        }
 
         /// <summary>Applies overrides by binding id (entries for unknown ids are skipped).</summary>
         public static void LoadBindingOverridesFromJson(this InputActionAsset asset, string json, bool removeExisting = true)
@@ -344,22 +302,6 @@ namespace UnityEngine.InputSystem
         public static Guid Id(Dictionary<string, object> o) => Guid.TryParse((Str(o, "id") ?? "").Trim('{', '}'), out var g) ? g : Guid.NewGuid();
         public static IEnumerable<Dictionary<string, object>> Objects(Dictionary<string, object> o, string key)
             => o.TryGetValue(key, out var v) && v is List<object> l ? l.OfType<Dictionary<string, object>>() : Enumerable.Empty<Dictionary<string, object>>();
-
-        public static string Quote(string s)
-        {
-            var b = new StringBuilder("\"");
-            foreach (char c in s ?? "")
-                switch (c)
-                {
-                    case '"': b.Append("\\\""); break;
-                    case '\\': b.Append("\\\\"); break;
-                    case '\n': b.Append("\\n"); break;
-                    case '\r': b.Append("\\r"); break;
-                    case '\t': b.Append("\\t"); break;
-                    default: if (c < ' ') b.Append("\\u").Append(((int)c).ToString("x4")); else b.Append(c); break;
-                }
-            return b.Append('"').ToString();
-        }
 
         static Exception Error(int i) => new FormatException("Invalid JSON at " + i);
         static void Skip(string s, ref int i) { while (i < s.Length && char.IsWhiteSpace(s[i])) i++; }
@@ -445,6 +387,5 @@ namespace UnityEngine.InputSystem.LowLevel
         static double? setTime;
         /// <summary>The input clock: what the host set, else Time.realtimeSinceStartupAsDouble. Action events without a time use it.</summary>
         public static double currentTime { get => setTime ?? Time.realtimeSinceStartupAsDouble; set => setTime = value; }
-        public static void ResetCurrentTime() => setTime = null;
     }
 }

@@ -29,14 +29,13 @@ public sealed class BEosAttribute
 public sealed class BEosLobbyMember
 {
     public ProductUserId UserId { get; }
-    public string DisplayName { get; set; }
     public Dictionary<string, BEosAttribute> Attributes { get; } = new Dictionary<string, BEosAttribute>();
     public BEosLobbyMember(ProductUserId userId) => UserId = userId;
 }
 
 /// <summary>
 /// One lobby: attributes (LOBBY_VISIBILITY: 0 open, 1 or 2 private), members by user id with their attributes, an owner.
-/// Writes are applied at once; MemberCount follows AddMember/RemoveMember and may be set apart to model a lagging count.
+/// Writes are applied at once; MemberCount follows AddMember and may be set apart to model a lagging count.
 /// </summary>
 public sealed class BEosLobby
 {
@@ -49,8 +48,6 @@ public sealed class BEosLobby
     public Dictionary<string, BEosAttribute> Attributes { get; } = new Dictionary<string, BEosAttribute>();
     public Dictionary<ProductUserId, BEosLobbyMember> Members { get; } = new Dictionary<ProductUserId, BEosLobbyMember>();
     public uint MemberCount { get; set; }
-    public uint MaxMembers { get; set; } = 16;
-    public bool Closed { get; internal set; }
     /// <summary>Every attribute written through SetOwnMemberAttribute, in order.</summary>
     public List<BEosAttribute> OwnAttributeWrites { get; } = new List<BEosAttribute>();
 
@@ -74,17 +71,7 @@ public sealed class BEosLobby
         return member;
     }
 
-    /// <summary>Removes a member; an owner who leaves hands the lobby to the next member.</summary>
-    public bool RemoveMember(ProductUserId userId)
-    {
-        if (!Members.Remove(userId)) return false;
-        MemberCount = (uint)Members.Count;
-        if (OwnerId == userId) OwnerId = Members.Keys.FirstOrDefault();
-        return true;
-    }
-
     public void SetAttribute(BEosAttribute attribute) => Attributes[attribute.Key] = attribute;
-    public bool RemoveAttribute(string key) => Attributes.Remove(key);
 
     public void SetMemberAttribute(ProductUserId userId, BEosAttribute attribute)
     {
@@ -104,7 +91,7 @@ public sealed class BEosLobby
 public static class BEosLobbyExtensions
 {
     /// <summary>False for a missing lobby too, so callers can test BEosLobbyManager.CurrentLobby directly.</summary>
-    public static bool IsValid(this BEosLobby lobby) => lobby != null && !lobby.Closed && !string.IsNullOrEmpty(lobby.Id);
+    public static bool IsValid(this BEosLobby lobby) => lobby != null && !string.IsNullOrEmpty(lobby.Id);
 }
 
 /// <summary>
@@ -132,13 +119,6 @@ public static class BEosLobbyManager
         var member = lobby.AddMember(user);
         if (user == LocalUserId) CurrentLobby = lobby;
         return member;
-    }
-
-    public static void LeaveLobby(BEosLobby lobby, ProductUserId user)
-    {
-        lobby.RemoveMember(user);
-        if (user == LocalUserId && CurrentLobby == lobby) CurrentLobby = null;
-        if (lobby.Members.Count == 0) { lobby.Closed = true; Lobbies.Remove(lobby.Id); }
     }
 
     public static void Reset() { CurrentLobby = null; LocalUserId = null; Lobbies.Clear(); }

@@ -37,7 +37,6 @@ namespace UnityEngine.Localization
 
         public LocalizedString() { }
         public LocalizedString(TableReference tableReference, TableEntryReference entryReference) { TableReference = tableReference; TableEntryReference = entryReference; }
-        public void SetReference(TableReference table, TableEntryReference entry) { TableReference = table; TableEntryReference = entry; }
 
         public string GetLocalizedString()
             => Strings.TryGetValue(TableReference + "/" + TableEntryReference, out var text) ? text : TableEntryReference.ToString();
@@ -53,9 +52,6 @@ namespace UnityEngine.Localization.Events
         readonly List<Action<string>> listeners = new List<Action<string>>();
         public readonly List<string> Invocations = new List<string>();
         public void AddListener(Action<string> call) => listeners.Add(call);
-        public void RemoveListener(Action<string> call) => listeners.Remove(call);
-        public void RemoveAllListeners() => listeners.Clear();
-        public int GetListenerCount() => listeners.Count;
         public void Invoke(string value)
         {
             Invocations.Add(value);
@@ -72,8 +68,6 @@ namespace UnityEngine.Localization.Components
         public LocalizedString StringReference { get; set; } = new LocalizedString();
         public UnityEventString OnUpdateString { get; set; } = new UnityEventString();
 
-        public void SetTable(string tableReference) { StringReference.TableReference = tableReference; RefreshString(); }
-        public void SetEntry(string entryName) { StringReference.TableEntryReference = entryName; RefreshString(); }
 
         public void RefreshString()
         {

@@ -10,15 +10,6 @@ namespace Mirror
 
     public static class Channels { public const int Reliable = 0, Unreliable = 1; }
 
-    [AttributeUsage(AttributeTargets.Method)] public sealed class CommandAttribute : Attribute { public bool requiresAuthority = true; }
-    [AttributeUsage(AttributeTargets.Method)] public sealed class ClientRpcAttribute : Attribute { public bool includeOwner = true; }
-    [AttributeUsage(AttributeTargets.Method)] public sealed class TargetRpcAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Method)] public sealed class ServerAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Method)] public sealed class ClientAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Method)] public sealed class ServerCallbackAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Method)] public sealed class ClientCallbackAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class SyncVarAttribute : Attribute { public string hook; }
-
     /// <summary>Message handlers by message type. Messages are structs passed by value, so a receiver gets its own copy.</summary>
     public sealed class MessageHandlers
     {
@@ -52,8 +43,6 @@ namespace Mirror
     {
         public int connectionId { get; protected set; }
         public bool isReady { get; set; }
-        public bool isAuthenticated { get; set; } = true;
-        public object authenticationData { get; set; }
         public NetworkIdentity identity { get; set; }
         public bool isConnected { get; internal set; } = true;
         public readonly HashSet<NetworkIdentity> owned = new HashSet<NetworkIdentity>();
@@ -103,8 +92,6 @@ namespace Mirror
         public bool isClient { get; set; }
         public bool isLocalPlayer { get; set; }
         public bool isOwned { get; set; }
-        public bool isServerOnly => isServer && !isClient;
-        public bool isClientOnly => isClient && !isServer;
         public NetworkConnectionToClient connectionToClient { get; set; }
         public NetworkConnection connectionToServer { get; set; }
         /// <summary>Connections that see this object (every ready client, as with no interest management).</summary>
@@ -127,8 +114,6 @@ namespace Mirror
         public bool isClient => netIdentity && netIdentity.isClient;
         public bool isLocalPlayer => netIdentity && netIdentity.isLocalPlayer;
         public bool isOwned => netIdentity && netIdentity.isOwned;
-        public bool isServerOnly => isServer && !isClient;
-        public bool isClientOnly => isClient && !isServer;
         public NetworkConnectionToClient connectionToClient => netIdentity ? netIdentity.connectionToClient : null;
         public NetworkConnection connectionToServer => netIdentity ? netIdentity.connectionToServer : null;
 
@@ -139,7 +124,6 @@ namespace Mirror
         public virtual void OnStartLocalPlayer() { }
         public virtual void OnStopLocalPlayer() { }
         public virtual void OnStartAuthority() { }
-        public virtual void OnStopAuthority() { }
     }
 
     /// <summary>
@@ -182,18 +166,7 @@ namespace Mirror
 
         public static void RegisterHandler<T>(Action<NetworkConnectionToClient, T> handler, bool requireAuthentication = true) where T : struct, NetworkMessage
             => handlers.Register<T>((c, m) => handler((NetworkConnectionToClient)c, m));
-        public static void ReplaceHandler<T>(Action<NetworkConnectionToClient, T> handler, bool requireAuthentication = true) where T : struct, NetworkMessage
-            => RegisterHandler(handler, requireAuthentication);
         public static bool UnregisterHandler<T>() where T : struct, NetworkMessage => handlers.Unregister<T>();
-
-        public static void SendToAll<T>(T message, int channelId = Channels.Reliable, bool sendToReadyOnly = false) where T : struct, NetworkMessage
-        {
-            if (!active) return;
-            foreach (var c in connections.Values.ToArray())
-                if (!sendToReadyOnly || c.isReady) c.Send(message, channelId);
-        }
-        public static void SendToReady<T>(T message, int channelId = Channels.Reliable) where T : struct, NetworkMessage
-            => SendToAll(message, channelId, true);
 
         /// <summary>Adds a remote client connection and returns the peer that plays that client.</summary>
         public static RemotePeer AddRemoteClient(string address = "remote")
@@ -338,8 +311,6 @@ namespace Mirror
 
         public static void RegisterHandler<T>(Action<T> handler, bool requireAuthentication = true) where T : struct, NetworkMessage
             => handlers.Register<T>((c, m) => handler(m));
-        public static void ReplaceHandler<T>(Action<T> handler, bool requireAuthentication = true) where T : struct, NetworkMessage
-            => RegisterHandler(handler, requireAuthentication);
         public static bool UnregisterHandler<T>() where T : struct, NetworkMessage => handlers.Unregister<T>();
 
         public static void Disconnect() => connection?.Disconnect();

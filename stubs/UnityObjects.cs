@@ -1,4 +1,4 @@
-// Stand-in for Unity's object model: Object, GameObject, Component, Behaviour, MonoBehaviour, ScriptableObject, Resources.
+// Stand-in for Unity's object model: Object, GameObject, Component, Behaviour, MonoBehaviour, ScriptableObject.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -12,14 +12,13 @@ namespace UnityEngine
     public class Object
     {
         static int nextId;
-        internal static readonly Dictionary<int, Object> byId = new Dictionary<int, Object>();
         int instanceId;
         internal bool destroyed;
         string objName;
 
         public Object()
         {
-            lock (byId) { instanceId = ++nextId; byId[instanceId] = this; }
+            instanceId = System.Threading.Interlocked.Increment(ref nextId);
         }
 
         public string name
@@ -30,7 +29,6 @@ namespace UnityEngine
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => instanceId;
         internal bool Alive => !destroyed;
-        internal static Object FromId(int id) { lock (byId) return byId.TryGetValue(id, out var o) && o.Alive ? o : null; }
 
         public static implicit operator bool(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
         public static bool operator ==(Object a, Object b)
@@ -69,7 +67,6 @@ namespace UnityEngine
             if (this is MonoBehaviour mb) mb.OnDestroyed();
             else if (this is ScriptableObject) Messages.Send(this, "OnDestroy");
             destroyed = true;
-            lock (byId) byId.Remove(instanceId);
         }
 
         public static T Instantiate<T>(T original) where T : Object => (T)CloneObject(original, null, null, null);
@@ -125,7 +122,7 @@ namespace UnityEngine
         void RenewId()
         {
             destroyed = false;
-            lock (byId) { instanceId = ++nextId; byId[instanceId] = this; }
+            instanceId = System.Threading.Interlocked.Increment(ref nextId);
         }
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
@@ -140,11 +137,6 @@ namespace UnityEngine
                 foreach (var go in GameObject.All()) if (includeInactive || go.activeInHierarchy) list.Add(go as T);
             return list.ToArray();
         }
-    }
-
-    public static class Resources
-    {
-        public static Object InstanceIDToObject(int id) => Object.FromId(id);
     }
 
     // Calls Unity's message methods (Awake, Start, Update ...) by name.
@@ -357,9 +349,6 @@ namespace UnityEngine
             c.Step(PlayerLoop.Phase.Update, true);
             return c;
         }
-        public void StopCoroutine(Coroutine c) { if (c != null) { c.done = true; coroutines.Remove(c); } }
-        public void StopCoroutine(IEnumerator routine) { foreach (var c in coroutines.Where(c => c.Wraps(routine)).ToArray()) StopCoroutine(c); }
-        public void StopAllCoroutines() { foreach (var c in coroutines.ToArray()) c.done = true; coroutines.Clear(); }
 
         public void Invoke(string method, float time) => PlayerLoop.Later(time, () => { if (this) Messages.Send(this, method); });
     }
@@ -377,7 +366,5 @@ namespace UnityEngine
     }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute { internal readonly Type[] types; public RequireComponent(Type t) { types = new[] { t }; } public RequireComponent(Type a, Type b) { types = new[] { a, b }; } public RequireComponent(Type a, Type b, Type c) { types = new[] { a, b, c }; } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
 }

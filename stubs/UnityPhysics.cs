@@ -148,13 +148,12 @@ namespace UnityEngine
     {
         int res = 33;
         float[,] heights = new float[33, 33];
-        bool[,] solid;
         Vector3 sz = new Vector3(1000, 600, 1000);
         internal int version;
         public int heightmapResolution
         {
             get => res;
-            set { res = Math.Max(2, value); heights = new float[res, res]; solid = null; version++; }
+            set { res = Math.Max(2, value); heights = new float[res, res]; version++; }
         }
         public Vector3 size { get => sz; set { sz = value; version++; } }
         public Vector3 heightmapScale => new Vector3(sz.x / (res - 1), sz.y, sz.z / (res - 1));
@@ -164,14 +163,8 @@ namespace UnityEngine
             for (int j = 0; j < h.GetLength(0); j++) for (int i = 0; i < h.GetLength(1); i++) heights[y + j, x + i] = Mathf.Clamp01(h[j, i]);
             version++;
         }
-        public bool IsHole(int x, int y) => solid != null && x >= 0 && y >= 0 && x < res - 1 && y < res - 1 && !solid[y, x];
-        // true = surface, false = hole (cells, holes resolution = heightmap resolution - 1).
-        public void SetHoles(int x, int y, bool[,] h)
-        {
-            if (solid == null) { solid = new bool[res - 1, res - 1]; for (int j = 0; j < res - 1; j++) for (int i = 0; i < res - 1; i++) solid[j, i] = true; }
-            for (int j = 0; j < h.GetLength(0); j++) for (int i = 0; i < h.GetLength(1); i++) solid[y + j, x + i] = h[j, i];
-            version++;
-        }
+        // This heightmap has no holes.
+        public bool IsHole(int x, int y) => false;
         (int v, float lo, float hi) range = (-1, 0, 0);
         internal (float, float) Range()
         {
@@ -188,13 +181,11 @@ namespace UnityEngine
     public class Terrain : Behaviour
     {
         public TerrainData terrainData { get; set; }
-        public float SampleHeight(Vector3 p) { var o = transform.position; return new TerrainShape(terrainData, o).HeightAt(p.x, p.z, out _) - o.y; }
     }
 
     public class Rigidbody : Component
     {
-        internal Vector3 pendingForce, pendingAccel, pendingImpulse, pendingVelChange, pendingTorque, kinematicVelocity;
-        internal Vector3? movePos; internal Quaternion? moveRot;
+        internal Quaternion? moveRot;
         Vector3? com;
         public Rigidbody() { Physics.bodies.Add(this); }
         internal override void ResetClone() { base.ResetClone(); Physics.bodies.Add(this); }
@@ -225,19 +216,7 @@ namespace UnityEngine
             set => com = value;
         }
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
-        internal Vector3 Velocity => isKinematic ? kinematicVelocity : linearVelocity;
-        public Vector3 GetPointVelocity(Vector3 p) => Velocity + Vector3.Cross(angularVelocity, p - worldCenterOfMass);
-        public void AddForce(Vector3 f, ForceMode m = ForceMode.Force)
-        {
-            switch (m)
-            {
-                case ForceMode.Force: pendingForce += f; break;
-                case ForceMode.Acceleration: pendingAccel += f; break;
-                case ForceMode.Impulse: pendingImpulse += f; break;
-                default: pendingVelChange += f; break;
-            }
-        }
-        public void MovePosition(Vector3 p) => movePos = p;
+        public Vector3 GetPointVelocity(Vector3 p) => (isKinematic ? Vector3.zero : linearVelocity) + Vector3.Cross(angularVelocity, p - worldCenterOfMass);
         public void MoveRotation(Quaternion r) => moveRot = r.normalized;
         internal List<Collider> Colliders()
         {
@@ -250,14 +229,13 @@ namespace UnityEngine
 
     public struct PhysicsScene
     {
-        public bool IsValid() => true;
         public void Simulate(float step) => Physics.Simulate(step);
     }
 
     // Shared state of one contact pair; the struct below only refers to it, so copies write through.
     internal sealed class PairData
     {
-        internal int col, other, body, otherBody, count;
+        internal int col, other, count;
         internal Vector3 pos, otherPos; internal Quaternion rot, otherRot;
         internal Vector3[] points, normals, targetVel;
         internal float[] seps, sFric, dFric, bounce, maxImpulse;
@@ -276,8 +254,6 @@ namespace UnityEngine
         internal ModifiableContactPair(PairData d) { this.d = d; }
         public int colliderInstanceID => d.col;
         public int otherColliderInstanceID => d.other;
-        public int bodyInstanceID => d.body;
-        public int otherBodyInstanceID => d.otherBody;
         public int contactCount => d.count;
         public Vector3 GetPoint(int i) => d.points[i];
         public void SetPoint(int i, Vector3 p) => d.points[i] = p;
@@ -285,7 +261,6 @@ namespace UnityEngine
         public void SetNormal(int i, Vector3 n) => d.normals[i] = n.normalized;
         public float GetSeparation(int i) => d.seps[i];
         public void SetSeparation(int i, float s) => d.seps[i] = s;
-        public float GetStaticFriction(int i) => d.sFric[i];
         public void SetStaticFriction(int i, float f) => d.sFric[i] = f;
         public float GetDynamicFriction(int i) => d.dFric[i];
         public void SetDynamicFriction(int i, float f) => d.dFric[i] = f;
@@ -301,7 +276,6 @@ namespace UnityEngine
         public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
         public static float defaultContactOffset { get; set; } = 0.01f;
         public static bool queriesHitTriggers { get; set; } = true;
-        public static PhysicsScene defaultPhysicsScene => default;
 
         // Contact pairs of one step, before the solver uses them (normals point from the other collider to the first).
         public static event Action<PhysicsScene, NativeArray<ModifiableContactPair>> ContactModifyEvent;
@@ -309,9 +283,7 @@ namespace UnityEngine
         public static event Action<PhysicsScene, NativeArray<ModifiableContactPair>> ContactModifyEventCCD;
 
         static (int, int) Key(Collider a, Collider b) { int x = a.GetInstanceID(), y = b.GetInstanceID(); return x < y ? (x, y) : (y, x); }
-        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { if (ignore) ignoredPairs.Add(Key(a, b)); else ignoredPairs.Remove(Key(a, b)); }
         public static bool GetIgnoreCollision(Collider a, Collider b) => a && b && ignoredPairs.Contains(Key(a, b));
-        public static void IgnoreLayerCollision(int a, int b, bool ignore = true) { ignoredLayers[a, b] = ignore; ignoredLayers[b, a] = ignore; }
         public static bool GetIgnoreLayerCollision(int a, int b) => ignoredLayers[a, b];
         internal static bool Collides(Collider a, Collider b)
         {
@@ -347,15 +319,9 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Inf, int layerMask = Rays, QTI q = QTI.UseGlobal) => Raycast(origin, direction, out _, maxDistance, layerMask, q);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance = Inf, int layerMask = Rays, QTI q = QTI.UseGlobal) => First(RayAll(origin, direction, maxDistance, layerMask, q), out hit);
         public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance = Inf, int layerMask = Rays, QTI q = QTI.UseGlobal) => Raycast(ray.origin, ray.direction, out hit, maxDistance, layerMask, q);
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Inf, int layerMask = Rays, QTI q = QTI.UseGlobal) => RayAll(origin, direction, maxDistance, layerMask, q).ToArray();
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Inf, int layerMask = Rays, QTI q = QTI.UseGlobal) => Fill(RayAll(origin, direction, maxDistance, layerMask, q), results);
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hit, float maxDistance = Inf, int layerMask = Rays, QTI q = QTI.UseGlobal) => CapsuleCast(origin, origin, radius, direction, out hit, maxDistance, layerMask, q);
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Inf, int layerMask = Rays, QTI q = QTI.UseGlobal) => CapsuleCastNonAlloc(origin, origin, radius, direction, results, maxDistance, layerMask, q);
-        public static bool CapsuleCast(Vector3 p1, Vector3 p2, float radius, Vector3 direction, out RaycastHit hit, float maxDistance = Inf, int layerMask = Rays, QTI q = QTI.UseGlobal) => First(SweepAll(p1, p2, radius, direction, maxDistance, layerMask, q), out hit);
         public static int CapsuleCastNonAlloc(Vector3 p1, Vector3 p2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Inf, int layerMask = Rays, QTI q = QTI.UseGlobal) => Fill(SweepAll(p1, p2, radius, direction, maxDistance, layerMask, q), results);
         public static int OverlapCapsuleNonAlloc(Vector3 p0, Vector3 p1, float radius, Collider[] results, int layerMask = All, QTI q = QTI.UseGlobal) => Fill(OverlapSeg(p0, p1, radius, layerMask, q), results);
-        public static int OverlapSphereNonAlloc(Vector3 p, float radius, Collider[] results, int layerMask = All, QTI q = QTI.UseGlobal) => Fill(OverlapSeg(p, p, radius, layerMask, q), results);
-        public static bool CheckCapsule(Vector3 p0, Vector3 p1, float radius, int layerMask = Rays, QTI q = QTI.UseGlobal) => OverlapSeg(p0, p1, radius, layerMask, q).Count > 0;
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int layerMask = All, QTI q = QTI.UseGlobal) => Fill(OverlapBoxList(center, halfExtents, orientation, layerMask, q), results);
         static bool First(List<RaycastHit> all, out RaycastHit hit) { hit = all.Count > 0 ? all[0] : default; return all.Count > 0; }
 

@@ -325,15 +325,11 @@ namespace UnityEngine
             foreach (var rb in bodies.ToArray())
             {
                 if (!rb || !rb.gameObject.activeInHierarchy) continue;
-                if (rb.movePos.HasValue) { var p = rb.movePos.Value; rb.kinematicVelocity = (p - rb.position) / dt; rb.position = p; rb.movePos = null; }
-                else rb.kinematicVelocity = Vector3.zero;
                 if (rb.moveRot.HasValue) { rb.rotation = rb.moveRot.Value; rb.moveRot = null; }
-                if (rb.isKinematic) { rb.pendingForce = rb.pendingAccel = rb.pendingImpulse = rb.pendingVelChange = rb.pendingTorque = Vector3.zero; continue; }
-                float m = Math.Max(rb.mass, 1e-6f);
-                var v = rb.linearVelocity + (rb.pendingForce / m + rb.pendingAccel + (rb.useGravity ? gravity : Vector3.zero)) * dt + rb.pendingImpulse / m + rb.pendingVelChange;
+                if (rb.isKinematic) continue;
+                var v = rb.linearVelocity + (rb.useGravity ? gravity : Vector3.zero) * dt;
                 v *= 1f / (1f + dt * rb.linearDamping);
-                var w = (rb.angularVelocity + rb.pendingTorque * dt) * (1f / (1f + dt * rb.angularDamping));
-                rb.pendingForce = rb.pendingAccel = rb.pendingImpulse = rb.pendingVelChange = rb.pendingTorque = Vector3.zero;
+                var w = rb.angularVelocity * (1f / (1f + dt * rb.angularDamping));
                 var c = rb.constraints;
                 if ((c & RigidbodyConstraints.FreezePositionX) != 0) v.x = 0;
                 if ((c & RigidbodyConstraints.FreezePositionY) != 0) v.y = 0;
@@ -346,7 +342,7 @@ namespace UnityEngine
                 Gather(rb, world, v.magnitude * dt, contacts, regular, ccd);
                 perBody.Add((rb, contacts));
             }
-            var scene = defaultPhysicsScene;
+            var scene = default(PhysicsScene);
             if (regular.Count > 0) ContactModifyEvent?.Invoke(scene, new NativeArray<ModifiableContactPair>(regular.ToArray(), Allocator.Temp));
             if (ccd.Count > 0) ContactModifyEventCCD?.Invoke(scene, new NativeArray<ModifiableContactPair>(ccd.ToArray(), Allocator.Temp));
             foreach (var (rb, contacts) in perBody) Solve(rb, contacts, dt);
@@ -393,7 +389,7 @@ namespace UnityEngine
                     bool isCcd = continuous && travel > offset && pts.TrueForAll(x => x.sep > offset);
                     var pd = new PairData(pts.Count)
                     {
-                        col = mine.GetInstanceID(), other = oc.GetInstanceID(), body = rb.GetInstanceID(), otherBody = orb ? orb.GetInstanceID() : 0,
+                        col = mine.GetInstanceID(), other = oc.GetInstanceID(),
                         pos = rb.position, rot = rb.rotation, otherPos = orb ? orb.position : oc.transform.position, otherRot = orb ? orb.rotation : oc.transform.rotation
                     };
                     var m1 = mine.sharedMaterial ?? defaultMaterial; var m2 = oc.sharedMaterial ?? defaultMaterial;

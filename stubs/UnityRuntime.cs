@@ -118,7 +118,6 @@ namespace UnityEngine
         double waitUntil;
         internal bool done;
         internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; root = routine; stack.Push(routine); }
-        internal bool Wraps(IEnumerator e) => ReferenceEquals(root, e);
 
         internal void Step(PlayerLoop.Phase phase, bool first)
         {
@@ -184,12 +183,8 @@ namespace UnityEngine
         static readonly Dictionary<string, object> values = new Dictionary<string, object>();
         public static int GetInt(string key, int def = 0) => values.TryGetValue(key, out var v) && v is int i ? i : def;
         public static float GetFloat(string key, float def = 0) => values.TryGetValue(key, out var v) && v is float f ? f : def;
-        public static string GetString(string key, string def = "") => values.TryGetValue(key, out var v) && v is string s ? s : def;
         public static void SetInt(string key, int v) => values[key] = v;
         public static void SetFloat(string key, float v) => values[key] = v;
-        public static void SetString(string key, string v) => values[key] = v;
-        public static bool HasKey(string key) => values.ContainsKey(key);
-        public static void DeleteKey(string key) => values.Remove(key);
         public static void DeleteAll() => values.Clear();
         public static void Save() { }
     }

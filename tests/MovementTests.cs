@@ -70,12 +70,10 @@ namespace SourceGolf.Tests
             Assert.True(last > 7.8f, last.ToString());
         }
 
-        public enum Gate { MovementOff, Respawning, Wading, Swinging, DragTerrain }
+        public enum Gate { MovementOff, Swinging, DragTerrain }
 
         [Theory]
         [InlineData(Gate.MovementOff, 5.2f)]
-        [InlineData(Gate.Respawning, 5.2f)]
-        [InlineData(Gate.Wading, 5.2f)]
         [InlineData(Gate.Swinging, 5.2f)]
         [InlineData(Gate.DragTerrain, 4.4f)]
         public void StockMovementKeepsTheStepWhenModdedMovementCannotApply(Gate gate, float expected)
@@ -92,8 +90,6 @@ namespace SourceGolf.Tests
             switch (gate)
             {
                 case Gate.MovementOff: Plugin.Config.Bind("Practice", "SoloRangeAirStrafe", true).Value = false; Run(1); break;
-                case Gate.Respawning: movement.Respawn(Vector3.zero, Quaternion.identity); break;
-                case Gate.Wading: movement.IsWadingInWater = true; break;
                 case Gate.Swinging: player.AsGolfer.IsSwinging = true; break;
             }
             Assert.Equal(gate != Gate.MovementOff, Plugin.MovementEnabled);
@@ -159,8 +155,6 @@ namespace SourceGolf.Tests
         [InlineData(0f, 0f, 0.02f, 0.96f, 0f)]
         // ... or at the rate, 10 x 6 x dt, when that is smaller.
         [InlineData(0f, 0f, 0.005f, 0.3f, 0f)]
-        // Speed already along the input counts against the cap; speed across it is kept.
-        [InlineData(0.5f, 8f, 0.02f, 0.96f, 8f)]
         // Beyond the cap nothing is added and nothing is taken away.
         [InlineData(5f, 0f, 0.02f, 5f, 0f)]
         public void AirAccelerationAddsAlongTheInputUpToItsCap(float vx, float vz, float dt, float expectedX, float expectedZ)

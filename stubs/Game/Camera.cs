@@ -32,7 +32,6 @@ public class OrbitCameraModule : CameraModule
     public Transform Subject;
     public float Distance = 5f, TrackedPointHeight = 1.5f;
     public override CameraModuleType Type => CameraModuleType.Orbit;
-    public bool YawLockedToSubjectForward { get => yawLockedToSubjectForward; set => yawLockedToSubjectForward = value; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Rotate(Vector2 axis) => base.Rotate(axis);

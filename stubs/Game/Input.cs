@@ -111,7 +111,6 @@ public class PlayerInput : NetworkBehaviour
     PlayerInfo playerInfo;
     ConditionalInputBuffer jumpBuffer;
 
-    public ConditionalInputBuffer JumpBuffer => jumpBuffer;
     public bool IsHoldingWalk => Controls != null && isLocalPlayer && Controls.Gameplay.Walk.IsPressed();
 
     void Awake()

@@ -33,13 +33,6 @@ public class PlayerInfo : NetworkBehaviour
     public override void OnStartLocalPlayer() => GameManager.SetLocalPlayer(this);
     public override void OnStopLocalPlayer() { if (GameManager.LocalPlayerInfo == this) GameManager.SetLocalPlayer(null); }
     void OnDestroy() => GameManager.Forget(this);
-
-    public void SetJumboBurgerGiantForm(bool giant)
-    {
-        if (IsInJumboBurgerGiantForm == giant) return;
-        IsInJumboBurgerGiantForm = giant;
-        if (Movement) Movement.ApplyCharacterScale();
-    }
 }
 
 public class PlayerId : MonoBehaviour

@@ -56,7 +56,6 @@ public class PlayerMovement : NetworkBehaviour
     public double DivingStateTimestamp { get; private set; }
     public int KnockoutsLanded { get; private set; }
     public Vector3 WorldMoveInput => worldMoveVector3d;
-    public float MoveSpeed => speed;
     public float Yaw => PlayerInfo.Rigidbody.rotation.eulerAngles.y;
     public Vector3 Velocity { get => PlayerInfo.Rigidbody.linearVelocity; private set => PlayerInfo.Rigidbody.linearVelocity = value; }
 

@@ -20,7 +20,6 @@ public class GolfCartInfo : MonoBehaviour
         return go.AddComponent<GolfCartInfo>();
     }
 
-    public PlayerInfo GetSeatOccupant(int seat) => seat >= 0 && seat < seats.Length ? seats[seat] : null;
     public (Vector3 position, Quaternion rotation) GetSeatPose(int seat) => (transform.TransformPoint(seatOffsets[seat]), transform.rotation);
     public void ReserveDriverSeat(PlayerInfo player) => reservedFor = player;
 
