@@ -6,7 +6,7 @@ namespace TMPro
 {
     public enum TextAlignmentOptions { TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight, Justified, Midline, Baseline }
 
-    public abstract class TMP_Text : MaskableGraphic
+    public abstract class TMP_Text : Graphic
     {
         public virtual string text { get; set; } = "";
         public float fontSize { get; set; } = 36f;

@@ -8,6 +8,4 @@ namespace UnityEngine.UI
     {
         public RectTransform rectTransform => GetComponent<RectTransform>();
     }
-
-    public class MaskableGraphic : Graphic { }
 }

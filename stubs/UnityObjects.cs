@@ -16,10 +16,7 @@ namespace UnityEngine
         internal bool destroyed;
         string objName;
 
-        public Object()
-        {
-            instanceId = System.Threading.Interlocked.Increment(ref nextId);
-        }
+        public Object() => RenewId();
 
         public string name
         {

@@ -203,14 +203,13 @@ namespace UnityEngine
         {
             get { var (lo, hi) = d.Range(); var bb = new Bounds(); bb.SetMinMax(o + new Vector3(0, lo, 0), o + new Vector3(d.size.x, hi, d.size.z)); return bb; }
         }
-        // World height at world x, z (and the triangle normal), or NaN off the terrain or over a hole.
+        // World height at world x, z (and the triangle normal), or NaN off the terrain.
         internal float HeightAt(float x, float z, out Vector3 n)
         {
             n = Vector3.up;
             float u = (x - o.x) / sx, w = (z - o.z) / sz;
             if (u < 0 || w < 0 || u > res - 1 || w > res - 1) return float.NaN;
             int i = Math.Min((int)u, res - 2), j = Math.Min((int)w, res - 2);
-            if (d.IsHole(i, j)) return float.NaN;
             u -= i; w -= j;
             float h00 = d.GetHeight(i, j), h10 = d.GetHeight(i + 1, j), h01 = d.GetHeight(i, j + 1), h11 = d.GetHeight(i + 1, j + 1), h;
             if (w >= u) { h = h00 + u * (h11 - h01) + w * (h01 - h00); n = new Vector3(-(h11 - h01) / sx, 1, -(h01 - h00) / sz).normalized; }
@@ -221,7 +220,7 @@ namespace UnityEngine
         {
             int i0 = Math.Max(0, (int)Math.Floor((x0 - o.x) / sx)), i1 = Math.Min(res - 2, (int)Math.Floor((x1 - o.x) / sx));
             int j0 = Math.Max(0, (int)Math.Floor((z0 - o.z) / sz)), j1 = Math.Min(res - 2, (int)Math.Floor((z1 - o.z) / sz));
-            for (int j = j0; j <= j1; j++) for (int i = i0; i <= i1; i++) if (!d.IsHole(i, j)) f(i, j);
+            for (int j = j0; j <= j1; j++) for (int i = i0; i <= i1; i++) f(i, j);
         }
         internal override float Seg(Vector3 a, Vector3 b, float reach, out Vector3 sa, out Vector3 sb, out Vector3 n)
         {
