@@ -76,8 +76,8 @@ namespace SourceGolf {
         internal void EndSlide() => downhillTime = 0f;
 
         // Once a landing impulse is consumed, classify the true plane under
-        // the player every tick. Sliding recovers only while its sampled
-        // descent is downhill.
+        // the player every tick. Braking stays protected while its sampled
+        // descent is downhill, and recovers only on flatter ground.
         internal float SlideRecovery(double tickStart, float descent, float dt) {
             // The counter gains dt when the sampled descent reaches the threshold and loses dt
             // otherwise.
