@@ -22,7 +22,7 @@ namespace SourceGolf
         private bool ClearsEdge(Vector3 a, Vector3 b) {
             // The interval is the whole travel, fraction 0 to 1, centered at one half, and the
             // inflation for its half-width is scaled by the travel length.
-            return Bushing(0.5f, 0.5f, Refinements, a, b, travel.magnitude);
+            return StaysClear(0.5f, 0.5f, Refinements, a, b, travel.magnitude);
         }
     }
 }

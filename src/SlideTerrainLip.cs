@@ -1139,7 +1139,7 @@ namespace SourceGolf
         /// Whether the capsule, moved along the travel over midpoint ± half, stays clear of the
         /// segment from a to b, halving the interval up to refinements times.
         /// </summary>
-        private bool Bushing(
+        private bool StaysClear(
             float midpoint,
             float half,
             int refinements,
@@ -1166,8 +1166,8 @@ namespace SourceGolf
             if (refinements == 0)
                 return false;
             half *= 0.5f;
-            return Bushing(midpoint - half, half, refinements - 1, a, b, distance)
-                && Bushing(midpoint + half, half, refinements - 1, a, b, distance);
+            return StaysClear(midpoint - half, half, refinements - 1, a, b, distance)
+                && StaysClear(midpoint + half, half, refinements - 1, a, b, distance);
         }
     }
 }
