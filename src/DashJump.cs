@@ -84,20 +84,20 @@ internal static class DashJump {
     /// <summary>
     /// Only a local player's slide takeoff is intercepted. The prefix reports the jump as not
     /// triggered and skips the original when stamina is below 1 or the upright body would not fit
-    /// at the slide facing.
+    /// with the slide's landing lift.
     /// </summary>
     [HarmonyPrefix, HarmonyPatch(typeof(PlayerMovement), "TryTriggerJump")]
     private static bool BeforeGroundJump(PlayerMovement __instance,
-        out (bool slide, float facing) __state, ref bool __result) {
+        out (bool slide, float lift) __state, ref bool __result) {
         // An out parameter must be set on every path; default leaves slide false, so the postfix
         // does nothing for ordinary jumps.
         __state = default;
         __state.slide = Plugin.MovementEnabled && __instance.isLocalPlayer
-            && CrouchSlide.IsSlideTakeoff(__instance, out __state.facing);
+            && CrouchSlide.IsSlideTakeoff(__instance, out __state.lift);
         // Exhaustion cancels both effects of the press: the game's landing boost must
         // not move the velocity the blocked slide left untouched.
         if (!__state.slide || (Stamina >= 1d
-            && CrouchSlide.FitsUpright(__instance, true, false, __state.facing))) {
+            && CrouchSlide.FitsUpright(__instance, true, false, __state.lift))) {
             return true;
         }
         __result = false;
@@ -106,10 +106,10 @@ internal static class DashJump {
 
     [HarmonyPostfix, HarmonyPatch(typeof(PlayerMovement), "TryTriggerJump")]
     private static void AfterGroundJump(PlayerMovement __instance,
-        (bool slide, float facing) __state, bool __result) {
+        (bool slide, float lift) __state, bool __result) {
         // A plain jump, or a slide takeoff the original refused, gets no lift and costs nothing.
         if (!__state.slide || !__result) return;
-        CrouchSlide.ApplyLandingLift(__instance, __state.facing);
+        CrouchSlide.ApplyLandingLift(__instance, __state.lift);
         Spend(1);
     }
 
@@ -229,10 +229,10 @@ internal static class DashJump {
         // direction.
         ArmDive(m, context.time);
         MovementTuning t = Plugin.Tuning;
-        var q = __state.Value;
+        var incoming = __state.Value;
         // Launch scaling is used only for an unboosted dive at SpeedLevel 1: no pad, spring boots,
         // giant form, invisibility, coffee or melting.
-        if (!q.pad && !q.spring && !___playerInfo.IsInJumboBurgerGiantForm
+        if (!incoming.pad && !incoming.spring && !___playerInfo.IsInJumboBurgerGiantForm
             && !___playerInfo.IsSmokeBombInvisibilityActive
             && !___playerInfo.Movement.StatusEffects.HasEffect(StatusEffect.CoffeeSpeedup)
             && ___playerInfo.AsHittable.FrozenState != FrozenState.Melting
@@ -242,7 +242,7 @@ internal static class DashJump {
                 // The horizontal launch is rescaled to DiveLaunch when the dive will be damped, or
                 // when the game's dive is slower than DiveLaunch. For example, a run of 8 with
                 // DiveLaunch 12 gives a scale of 1.5.
-                ordinaryWeight = t.OrdinaryWeight(q.speed, run);
+                ordinaryWeight = t.OrdinaryWeight(incoming.speed, run);
                 if (ordinaryWeight > 0f || t.DiveLaunch > run) {
                     float scale = t.DiveLaunch / run;
                     d.x *= scale; d.z *= scale;
@@ -250,10 +250,10 @@ internal static class DashJump {
             }
         }
         // After the scale: the keep is measured against the run, not the launch it replaces.
-        t.CarryDashSpeed(q.speed, ref d.x, ref d.z);
+        t.CarryDashSpeed(incoming.speed, ref d.x, ref d.z);
         // The pad-flight cap of 40 horizontal units per second applies after every other
         // adjustment.
-        if (q.pad) d = CapPadHorizontalSpeed(d);
+        if (incoming.pad) d = CapPadHorizontalSpeed(d);
         // Velocity is written back only when x or z changed.
         if (d.x != before.x || d.z != before.z) rb.linearVelocity = d;
         unobstructedSpeed = new Vector2(d.x, d.z).magnitude;
@@ -441,10 +441,10 @@ internal static class DashJump {
             // restored to keep a dive exit from refunding the double jump or the down-dash.
             // EndDive disarms the dive during SetDiveState because spent is still false, and the
             // normal branch below sets owner and spent again.
-            PlayerMovement double0 = doubleJumpUsedBy;
-            PlayerMovement down = downDashUsedBy;
+            PlayerMovement savedDoubleJump = doubleJumpUsedBy;
+            PlayerMovement savedDownDash = downDashUsedBy;
             SetDiveState(player, DivingState.NotActive);
-            player.Unground(); doubleJumpUsedBy = double0; downDashUsedBy = down;
+            player.Unground(); doubleJumpUsedBy = savedDoubleJump; downDashUsedBy = savedDownDash;
             if (item) {
                 // The item dive becomes a normal one, and the mark blocks normal and rocket dives
                 // and further air jumps until ground contact.
