@@ -34,13 +34,13 @@ internal static class DiveSteering {
         Rigidbody rb = player.PlayerInfo.Rigidbody;
         // Consume empties the bank even when no yaw is available below, so a banked turn is never
         // applied on a later step.
-        float cap = DiveLook.Consume(player);
+        float banked = DiveLook.Consume(player);
         Vector3 v = rb.linearVelocity;
         // A free look carries its own aim (FreeLook).
         if (MovementPatch.TryGetYaw(out float yaw, true)) {
             FreeLook.GetHeading(player, yaw, out bool freeLook);
             // While free look holds the aim, the banked turn is dropped.
-            if (!freeLook) v = Quaternion.AngleAxis(cap, Vector3.up) * v;
+            if (!freeLook) v = Quaternion.AngleAxis(banked, Vector3.up) * v;
         }
         // Velocity-tracking, with the body driven as well as the transform.
         Vector3 flat = Vector3.ProjectOnPlane(v, Vector3.up);
@@ -69,8 +69,7 @@ internal static class DiveSteering {
         if (!player.DiveType.IsElephantGunDive() || !CanSteer(player)) return;
         PlayerInfo info = player.PlayerInfo;
         float turn = Plugin.Tuning.RifleTurn;
-        GameControls.GameplayActions actions = PlayerInput.Controls.Gameplay;
-        InputAction stick = actions.Move;
+        InputAction stick = PlayerInput.Controls.Gameplay.Move;
         if (turn <= 0f || !stick.enabled || !MovementPatch.TryGetYaw(out float yaw, true)) return;
         yaw = FreeLook.GetHeading(player, yaw, out _);
         Vector2 input = stick.ReadValue<Vector2>();

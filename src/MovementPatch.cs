@@ -100,11 +100,11 @@ namespace SourceGolf
             // Returning false lets the stock movement pair run.
             if (!CanApplyMovement(player)) return false;
             var body = player.PlayerInfo.Rigidbody;
-            var data = player.PlayerInfo.Inventory;
-            bool usingItem = data.IsUsingItemAtAll || data.IsAimingItem;
+            var inventory = player.PlayerInfo.Inventory;
+            bool usingItem = inventory.IsUsingItemAtAll || inventory.IsAimingItem;
             // With the boomstick, only a slide driven by the stock input vector is handled;
             // otherwise stock movement runs.
-            if (usingItem && data.GetEffectivelyEquippedItem(true) == ItemType.Boomstick)
+            if (usingItem && inventory.GetEffectivelyEquippedItem(true) == ItemType.Boomstick)
             {
                 if (!CrouchSlide.TrySlide(player, StockInput(player), out var boom)) return false;
                 SetVelocity(player, boom);

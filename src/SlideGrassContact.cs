@@ -65,14 +65,14 @@ namespace SourceGolf
             private static void Postfix(ModifiableContactPair __0, TerrainLayerSettings __1)
             {
                 // Read once, so a concurrent Clear cannot change the ID partway through the loop.
-                int sc = slideCollider;
-                if (sc == 0)
+                int playerCollider = slideCollider;
+                if (playerCollider == 0)
                 {
                     return;
                 }
 
-                bool firstIsPlayer = __0.colliderInstanceID == sc;
-                if (!firstIsPlayer && __0.otherColliderInstanceID != sc)
+                bool firstIsPlayer = __0.colliderInstanceID == playerCollider;
+                if (!firstIsPlayer && __0.otherColliderInstanceID != playerCollider)
                 {
                     return;
                 }
@@ -80,7 +80,7 @@ namespace SourceGolf
                 int surfaceId = firstIsPlayer ? __0.otherColliderInstanceID : __0.colliderInstanceID;
                 // Only merged terrain meshes have an entry; other surfaces use the pair's layer
                 // setting.
-                bool addition = additions.TryGetValue(surfaceId, out TerrainAddition ta);
+                bool addition = additions.TryGetValue(surfaceId, out TerrainAddition terrainAddition);
 
                 // Player first on a regular pass gives 1, player first on a CCD pass gives -1, so
                 // the normal is oriented the same way for every pair.
@@ -94,7 +94,7 @@ namespace SourceGolf
                         continue;
                     }
 
-                    var layer = addition ? ta.GetEffectiveTerrainLayer(n) : __1.Layer;
+                    var layer = addition ? terrainAddition.GetEffectiveTerrainLayer(n) : __1.Layer;
                     // Contacts on any other layer keep their friction.
                     if (layer is TerrainLayer.Grass or TerrainLayer.Terrain or TerrainLayer.Terrain1 or TerrainLayer.Rock or TerrainLayer.Rock1)
                     {

@@ -103,13 +103,12 @@ namespace SourceGolf
 
         private AnimatorOverrideController BuildFlip()
         {
-            AnimatorOverrideController backflip = null;
             if (!GameManager.AllItems.TryGetItemData(ItemType.Backflip_01, out var data)
                 || !data.AnimatorOverrideController)
                 return null;
             // When the original is itself an override controller, the flip is built on its base
             // and its overrides are copied first.
-            backflip = original as AnimatorOverrideController;
+            var backflip = original as AnimatorOverrideController;
             var baseController = backflip ? backflip.runtimeAnimatorController : original;
             var overrides = new List<KeyValuePair<AnimationClip, AnimationClip>>();
             data.AnimatorOverrideController.GetOverrides(overrides);
@@ -135,11 +134,11 @@ namespace SourceGolf
         private AnimatorOverrideController Build(bool belly, bool holdCrouchIdle = false)
         {
             var wrapper = original as AnimatorOverrideController;
-            var baseController = new AnimatorOverrideController(wrapper ? wrapper.runtimeAnimatorController : original);
+            var controller = new AnimatorOverrideController(wrapper ? wrapper.runtimeAnimatorController : original);
             // Overrides come from the wrapper when there is one, so its replacements survive
             // unless a sneak or prone clip overwrites them.
-            var overrides = new List<KeyValuePair<AnimationClip, AnimationClip>>(baseController.overridesCount);
-            (wrapper ? wrapper : baseController).GetOverrides(overrides);
+            var overrides = new List<KeyValuePair<AnimationClip, AnimationClip>>(controller.overridesCount);
+            (wrapper ? wrapper : controller).GetOverrides(overrides);
             var clipProvider = GameManager.ItemSettings.SmokeBombInvisibilityAnimatorController;
             var provided = new List<KeyValuePair<AnimationClip, AnimationClip>>();
             if (clipProvider) clipProvider.GetOverrides(provided);
@@ -194,8 +193,8 @@ namespace SourceGolf
                 // no override.
                 if (clip) overrides[i] = new KeyValuePair<AnimationClip, AnimationClip>(pair.Key, clip);
             }
-            baseController.ApplyOverrides(overrides);
-            return baseController;
+            controller.ApplyOverrides(overrides);
+            return controller;
         }
 
         private static bool IsLocomotion(string name) => name == "Player_Idle" ||
@@ -229,7 +228,7 @@ namespace SourceGolf
         /// <summary>
         /// Full-path hash compared against layer 0's fullPathHash and used by HasState and Play.
         /// </summary>
-        private static readonly int FlipState = UnityEngine.Animator.StringToHash(
+        private static readonly int FlipState = Animator.StringToHash(
             "Base Layer.In air.Jump.Left foot jump");
     }
 }

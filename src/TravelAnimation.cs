@@ -130,8 +130,8 @@ namespace SourceGolf
         internal static Vector3 ObserverVelocity(PlayerMovement player, Vector3 worldVelocity)
         {
             if (player.IsGrounded && player.GroundTerrainType != GroundTerrainType.None
-                && FindGround(player, 0f, out var choice, out _) && choice.rigidbody)
-                worldVelocity -= choice.rigidbody.linearVelocity;
+                && FindGround(player, 0f, out var ground, out _) && ground.rigidbody)
+                worldVelocity -= ground.rigidbody.linearVelocity;
             return worldVelocity;
         }
         /// <summary>
@@ -458,11 +458,11 @@ namespace SourceGolf
                 if (!upper || !forearm || !wrist) return;
                 // Arms point back behind the heading and out by 0.22 toward their own side; upper
                 // arms tilt down by 0.33 and forearms up by 0.08.
-                var side_ = -pose.Heading + side * .22f * right;
-                Aim(index, forearm, side_ - .33f * Vector3.up);
+                var armDirection = -pose.Heading + side * .22f * right;
+                Aim(index, forearm, armDirection - .33f * Vector3.up);
                 // The forearm is aimed after its upper arm so the wrist position already reflects
                 // the upper arm's new rotation.
-                Aim(index + 1, wrist, side_ + .08f * Vector3.up);
+                Aim(index + 1, wrist, armDirection + .08f * Vector3.up);
             }
             void Aim(int index, Transform child, Vector3 direction)
             {
