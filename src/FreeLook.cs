@@ -129,7 +129,7 @@ namespace SourceGolf
                     cachedControls = PlayerInput.Controls;
                     // Passing true makes FindAction throw if CrouchSlide is missing; null controls
                     // give a null action, and CrouchHeld then reads false.
-                    crouch = cachedControls?.asset.FindAction("Gameplay/CrouchSlide", true);
+                    crouch = cachedControls?.asset.FindAction("Gameplay/" + CrouchBinding.Name, true);
                 }
                 return crouch;
             }
@@ -161,7 +161,7 @@ namespace SourceGolf
             CrouchBinding.AddTo(gameplay);
             ((Newtonsoft.Json.Linq.JArray)gameplay["actions"]).Add(new Newtonsoft.Json.Linq.JObject
             {
-                ["name"] = "Use Spring Boots",
+                ["name"] = SpringBoots.Name,
                 ["type"] = "Button",
                 ["id"] = "52ac9d1c-bf8c-4e43-bc48-e611ab0b979f",
                 ["expectedControlType"] = "Button"
@@ -171,7 +171,7 @@ namespace SourceGolf
                 ["name"] = "",
                 ["id"] = "1f936f9b-c7a4-4070-9aad-365920601ede",
                 ["path"] = "<Keyboard>/c",
-                ["action"] = "Use Spring Boots",
+                ["action"] = SpringBoots.Name,
                 ["groups"] = "Keyboard Mouse"
             });
             ((Newtonsoft.Json.Linq.JArray)gameplay["actions"]).Add(new Newtonsoft.Json.Linq.JObject
@@ -206,12 +206,12 @@ namespace SourceGolf
         [HarmonyPostfix]
         static void Postfix(InputAction action, LocalizeStringEvent ___localizedName)
         {
-            if (action.name != FreeLook.Name && action.name != "CrouchSlide" &&
-                action.name != "Use Spring Boots") return;
+            if (action.name != FreeLook.Name && action.name != CrouchBinding.Name &&
+                action.name != SpringBoots.Name) return;
             // Disabling the LocalizeStringEvent keeps it from replacing the text that the next
             // line pushes through OnUpdateString.
             ___localizedName.enabled = false;
-            ___localizedName.OnUpdateString.Invoke(action.name == "CrouchSlide" ? "Crouch / Slide" : action.name);
+            ___localizedName.OnUpdateString.Invoke(action.name == CrouchBinding.Name ? CrouchBinding.Label : action.name);
         }
     }
 
@@ -225,9 +225,9 @@ namespace SourceGolf
         [HarmonyPrefix]
         static bool Prefix(InputAction action, ref string __result)
         {
-            if (action.name != FreeLook.Name && action.name != "CrouchSlide" &&
-                action.name != "Use Spring Boots") return true;
-            __result = action.name == "CrouchSlide" ? "Crouch / Slide" : action.name;
+            if (action.name != FreeLook.Name && action.name != CrouchBinding.Name &&
+                action.name != SpringBoots.Name) return true;
+            __result = action.name == CrouchBinding.Name ? CrouchBinding.Label : action.name;
             return false;
         }
     }

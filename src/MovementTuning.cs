@@ -7,6 +7,7 @@
  */
 using System;
 using System.Globalization;
+using UnityEngine;
 
 namespace SourceGolf
 {
@@ -40,7 +41,7 @@ namespace SourceGolf
         {
             float e = Math.Abs(errorDegrees);
             float yaw = Math.Min(e, SlideTurn * dt * input);
-            float source = e * 0.017453292f, target = (e - yaw) * 0.017453292f;
+            float source = e * Mathf.Deg2Rad, target = (e - yaw) * Mathf.Deg2Rad;
             float yawLoss = Math.Max(0f, source - target - (MathF.Sin(source) - MathF.Sin(target)));
             retained = MathF.Exp(-0.44f * yawLoss);
             return Math.Sign(errorDegrees) * yaw;
@@ -91,8 +92,8 @@ namespace SourceGolf
 
         internal static float DownhillSlideSpeed(float speed, float gravitySpeed, float descent, float retention, float dt)
         {
-            float angle = MathF.Asin(Math.Clamp(descent, 0f, 1f)) * 57.295776f;
-            float cosine = MathF.Max(0.01f, MathF.Cos(angle * 0.017453292f)), alongRamp = speed * cosine;
+            float angle = MathF.Asin(Math.Clamp(descent, 0f, 1f)) * Mathf.Rad2Deg;
+            float cosine = MathF.Max(0.01f, MathF.Cos(angle * Mathf.Deg2Rad)), alongRamp = speed * cosine;
             // Up to 10 degrees uses row 0, and each further 5 degrees moves one more row, clamped
             // at the last; 12.5 degrees blends rows 0 and 1 halfway.
             float rampValue = Math.Clamp((angle - 10f) / 5f, 0f, DownhillCurves.Length - 1);

@@ -26,15 +26,11 @@ namespace SourceGolf
             Assisted = BindAssisted(config);
             SoloRange = BindSoloRange(config);
             SendMismatchWarning = config.Bind("PublicLobby", "SendMismatchWarning", false, "When hosting a public lobby, send the configured chat messages to warn incompatible players.");
-            MismatchWarningText = config.Bind("PublicLobby", "MismatchWarningText", "hi, {playerName}! we're playing with the sourcegolf mod. its a movement mod that adds air strafing, sliding, and double jumping\ngoogle 'sourcegolf thunderstore' to see the details", "One chat message per nonblank line. Use \\n in this file. {playerName} (or {player}) is the player's name, {version} is the required version, and {timeLeft} is the remaining time. Example: hi, {playerName}!\\nthis lobby requires SourceGolf {version}.");
+            MismatchWarningText = config.Bind("PublicLobby", "MismatchWarningText", PublicLobbyAdmission.DefaultWarning, "One chat message per nonblank line. Use \\n in this file. {playerName} (or {player}) is the player's name, {version} is the required version, and {timeLeft} is the remaining time. Example: hi, {playerName}!\\nthis lobby requires SourceGolf {version}.");
             // Line endings are normalised before the comparison, so a stored value saved with CRLF
             // still matches and is replaced by the shorter default text.
-            if (MismatchWarningText.Value.Replace("\r\n", "\n") ==
-                "hi, {playerName}! we're playing with the sourcegolf mod. its a movement mod that adds air strafing, sliding, and double jumping\n" +
-                "you'll be autokicked in {timeLeft}, but you will be able to rejoin once you get the mod\n" +
-                "google 'sourcegolf thunderstore' to see the details")
-                MismatchWarningText.Value = "hi, {playerName}! we're playing with the sourcegolf mod. its a movement mod that adds air strafing, sliding, and double jumping\n" +
-                    "google 'sourcegolf thunderstore' to see the details";
+            if (MismatchWarningText.Value.Replace("\r\n", "\n") == PublicLobbyAdmission.PreviousDefaultWarning)
+                MismatchWarningText.Value = PublicLobbyAdmission.DefaultWarning;
             // The range allows zero, which puts no gap between messages.
             MismatchWarningDelaySeconds = config.Bind(
                 "PublicLobby",
@@ -48,7 +44,7 @@ namespace SourceGolf
             DisconnectSeconds = config.Bind(
                 "PublicLobby",
                 "DisconnectSeconds",
-                60,
+                JoinGrace.DefaultDisconnectSeconds,
                 new ConfigDescription(
                     "Seconds from detecting a missing or different version to disconnecting that player. The timer pauses while the end of a hole holds a pending chat warning.",
                     new AcceptableValueRange<int>(1, int.MaxValue)));

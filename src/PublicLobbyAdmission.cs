@@ -153,7 +153,7 @@ internal sealed class PublicLobbyAdmission {
 		var unit = secondsLeft == 1 ? "second" : "seconds";
 		// {playerName} is folded into {player}, so both spellings share one name budget.
 		var fixedText = template.Replace("{playerName}", "{player}")
-			.Replace("{version}", "1.3.2")
+			.Replace("{version}", Plugin.Version)
 			.Replace("{timeLeft}", $"{secondsLeft} {unit}");
 		if (fixedText.Contains("{player}")) {
 			if (string.IsNullOrWhiteSpace(name)) return null;

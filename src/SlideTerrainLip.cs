@@ -479,7 +479,7 @@ namespace SourceGolf
                         !floor.Raycast(
                             new(ahead + Vector3.up * reach, Vector3.down), out var hit, reach * 2f
                         )
-                        || Vector3.Dot(hit.point - witness, normal) >= -0.002f
+                        || Vector3.Dot(hit.point - witness, normal) >= -MatchTolerance
                         || Vector3.Dot(hit.normal, heading) <= 0f
                     ) {
                         return;
