@@ -75,7 +75,7 @@ internal static class CrouchSlide
 	/// Reads private members by name; GravityDelta is the per-tick gravity speed change, added to
 	/// velocities before testing contact direction.
 	/// </summary>
-	private static readonly System.Func<PlayerMovement, float> GravityDelta = AccessTools.MethodDelegate<System.Func<PlayerMovement, float>>(AccessTools.Method(typeof(PlayerMovement), "GetBaseGravitySpeedDelta"));
+	private static readonly Func<PlayerMovement, float> GravityDelta = AccessTools.MethodDelegate<Func<PlayerMovement, float>>(AccessTools.Method(typeof(PlayerMovement), "GetBaseGravitySpeedDelta"));
 	/// <summary>
 	/// Unscaled default collider shapes, so crouch sizes are always derived from the originals and
 	/// never from an already shrunk collider.
@@ -370,7 +370,7 @@ internal static class CrouchSlide
 		var position = p.PlayerInfo.Rigidbody.position - Vector3.up * airFootOffset;
 		float range = Mathf.Max(0f, airFootOffset) + .1f;
 		// Clearance is marked only when no groundable surface lies within that span.
-		if (!Physics.Raycast(position + Vector3.up * range, Vector3.down, range + .2f, (int)GameManager.LayerSettings.PlayerGroundableMask, QueryTriggerInteraction.Ignore))
+		if (!Physics.Raycast(position + Vector3.up * range, Vector3.down, range + .2f, GameManager.LayerSettings.PlayerGroundableMask, QueryTriggerInteraction.Ignore))
 			Landing.MarkClearance();
 	}
 
@@ -510,7 +510,7 @@ internal static class CrouchSlide
 			Set(__instance, Stance.Crouched);
 	}
 
-	private static readonly System.Action<PlayerMovement, DivingState> SetDiveState = AccessTools.MethodDelegate<System.Action<PlayerMovement, DivingState>>(AccessTools.Method(typeof(PlayerMovement), "SetDivingState"));
+	private static readonly Action<PlayerMovement, DivingState> SetDiveState = AccessTools.MethodDelegate<Action<PlayerMovement, DivingState>>(AccessTools.Method(typeof(PlayerMovement), "SetDivingState"));
 
 	/// <summary>
 	/// Downhill requires both a tilted normal and a downward travel component above .001.
@@ -684,7 +684,7 @@ internal static class CrouchSlide
 		var rawRelative = Incoming(p) - surface;
 		var along = AlongGround(rawRelative, normal);
 		// Reach is the base .2 plus the distance the body closes on the floor this tick.
-		float reach = .2f + ClosingSpeed(p, rawRelative, normal) * UnityEngine.Time.fixedDeltaTime;
+		float reach = .2f + ClosingSpeed(p, rawRelative, normal) * Time.fixedDeltaTime;
 		return CanEnter(p, along, normal, reach, out _, out lift);
 	}
 
@@ -709,7 +709,7 @@ internal static class CrouchSlide
 			return;
 		var rawRelative = Incoming(p) - GroundVelocity(p);
 		var relative = AlongGround(rawRelative, data.normal);
-		float reach = .2f + ClosingSpeed(p, rawRelative, data.normal) * UnityEngine.Time.fixedDeltaTime;
+		float reach = .2f + ClosingSpeed(p, rawRelative, data.normal) * Time.fixedDeltaTime;
 		if (!CanEnter(p, relative, data.normal, reach, out var target, out float lift)) return;
 		ApplyLandingLift(p, lift);
 		Set(p, Stance.Sliding, rotation: target);

@@ -111,7 +111,7 @@ namespace SourceGolf
             foreach (var instruction in instructions)
             {
                 yield return instruction;
-                if (CodeInstructionExtensions.Calls(instruction, forward))
+                if (instruction.Calls(forward))
                 {
                     matches++;
                     yield return new CodeInstruction(OpCodes.Ldarg_0);

@@ -250,7 +250,7 @@ internal static class ProneCollision {
 		int n = Physics.CapsuleCastNonAlloc(
 			shape.A + eps, shape.B + eps, shape.Radius - Skin,
 			Vector3.down, Hits, 0.08f + reach + Skin,
-			(int)GameManager.LayerSettings.PlayerGroundableMask,
+			GameManager.LayerSettings.PlayerGroundableMask,
 			QueryTriggerInteraction.Ignore);
 		best = default;
 		float nearest = float.PositiveInfinity, minY = Mathf.Cos(GameManager.PlayerMovementSettings.UngroundableGroundPitchThreshold * Mathf.Deg2Rad);
@@ -265,7 +265,7 @@ internal static class ProneCollision {
 			var radial = Physics.RaycastNonAlloc(
 				center, Vector3.down, Hits,
 				shape.Radius / minY + reach + Skin,
-				(int)GameManager.LayerSettings.PlayerGroundableMask,
+				GameManager.LayerSettings.PlayerGroundableMask,
 				QueryTriggerInteraction.Ignore);
 			if (radial == Hits.Length) return;
 			for (int i = 0; i < radial; i++) {

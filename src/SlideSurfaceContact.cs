@@ -58,7 +58,7 @@ internal static class SlideSurfaceContact {
         // OverlapBoxNonAlloc cannot detect truncation. When its result
         // fills the buffer, grow and retry until the complete set is proven.
         while ((count = Physics.OverlapBoxNonAlloc(bounds.center, bounds.extents, hits,
-                Quaternion.identity, (int)GameManager.LayerSettings.PlayerGroundableMask,
+                Quaternion.identity, GameManager.LayerSettings.PlayerGroundableMask,
                 QueryTriggerInteraction.Ignore)) == hits.Length) {
             // Doubling gives 16, 32, 64 and so on; ids grows to match so every hit has a slot.
             System.Array.Resize(ref hits, hits.Length * 2);
