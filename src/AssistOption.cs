@@ -34,10 +34,10 @@ internal static class AssistOption
         // The clone still wears the source row's localized string. Replace it
         // with a plain name.
         TextMeshProUGUI label = Label(option);
-        LocalizeStringEvent token = label.GetComponent<LocalizeStringEvent>();
+        LocalizeStringEvent localizer = label.GetComponent<LocalizeStringEvent>();
         // The label may carry no localizer; when one is present it is disabled so it cannot
         // overwrite the plain text.
-        if (token) token.enabled = false;
+        if (localizer) localizer.enabled = false;
         label.text = option.name;
 
         // Option 0 is "On"; option 1 is "Off".

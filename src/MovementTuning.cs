@@ -81,11 +81,11 @@ namespace SourceGolf
         private static float CurveGain(int row, float horizontalSpeed)
         {
             var curve = DownhillCurves[row];
-            float hand = 8f / curve.Item2;
+            float reference = 8f / curve.Item2;
             float u = horizontalSpeed / curve.Item2;
-            float hand2 = hand * hand;
+            float reference2 = reference * reference;
             float u2 = u * u;
-            return curve.Item1 * (1f + hand2 * hand2) / (1f + u2 * u2);
+            return curve.Item1 * (1f + reference2 * reference2) / (1f + u2 * u2);
         }
 
         private static float Blend(float from, float to, float t) { return from + (to - from) * (t * t * (3f - 2f * t)); }

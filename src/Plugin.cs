@@ -62,12 +62,12 @@ namespace SourceGolf
             // The PlayerPrefs flag holds 1 once migration is finished. It holds -1 once migration
             // was chosen but not yet confirmed, so a restart after a failure migrates again even
             // if the file check no longer matches.
-            int declaration = PlayerPrefs.GetInt("golfmods.sourcegolf.SplitWalkCrouch", 0);
-            if (declaration != 1)
+            int migration = PlayerPrefs.GetInt("golfmods.sourcegolf.SplitWalkCrouch", 0);
+            if (migration != 1)
             {
                 try
                 {
-                    if (declaration == -1 || CrouchBinding.WasWalkUsedForCrouch(firstLine) || firstLine == "## Settings file was created by plugin Golf Air Strafe v1.9.0")
+                    if (migration == -1 || CrouchBinding.WasWalkUsedForCrouch(firstLine) || firstLine == "## Settings file was created by plugin Golf Air Strafe v1.9.0")
                     {
                         PlayerPrefs.SetInt("golfmods.sourcegolf.SplitWalkCrouch", -1);
                         PlayerPrefs.Save();

@@ -56,7 +56,7 @@ namespace SourceGolf
             string version = plugin.Version.ToString();
             // Saving is paused so that binding and setting entries during load do not rewrite the
             // file each time.
-            bool savePending = config.SaveOnConfigSet;
+            bool autoSave = config.SaveOnConfigSet;
             config.SaveOnConfigSet = false;
             try
             {
@@ -98,10 +98,10 @@ namespace SourceGolf
                 var loaded = new ProfileSettings(config, warn);
                 // When saving was enabled, one save writes any entries that were newly bound with
                 // defaults.
-                if (savePending) config.Save();
+                if (autoSave) config.Save();
                 return loaded;
             }
-            finally { config.SaveOnConfigSet = savePending; }
+            finally { config.SaveOnConfigSet = autoSave; }
         }
 
         static ConfigEntry<string> BindVersion(ConfigFile config) => config.Bind("Profile", "InitializedVersion", string.Empty, "Managed by Source Golf. Version that initialized balance and lobby settings.");

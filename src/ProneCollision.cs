@@ -246,9 +246,9 @@ internal static class ProneCollision {
 		// positive-distance hit. The cast length adds back that 0.08 and the skin, so it still
 		// reaches reach below the body.
 		var shape = BodyCapsule.Prone(p, rotation).Raised(raise);
-		var eps = Vector3.up * 0.08f;
+		var above = Vector3.up * 0.08f;
 		int n = Physics.CapsuleCastNonAlloc(
-			shape.A + eps, shape.B + eps, shape.Radius - Skin,
+			shape.A + above, shape.B + above, shape.Radius - Skin,
 			Vector3.down, Hits, 0.08f + reach + Skin,
 			GameManager.LayerSettings.PlayerGroundableMask,
 			QueryTriggerInteraction.Ignore);
